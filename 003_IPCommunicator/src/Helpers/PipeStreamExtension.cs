@@ -1,0 +1,27 @@
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+
+namespace IPCommunicator.Helpers
+{
+    public static class PipeStreamExtension
+    {
+        public static string GetString(this PipeStream stream)
+        {
+            using (var memoryStream = new MemoryStream())
+            {
+                var buffer = new byte[Constants.ChunkSize];
+                do
+                {
+                    var count = stream.Read(buffer, 0, buffer.Length);
+
+                    memoryStream.Write(buffer, 0, count);
+                }
+                while (!stream.IsMessageComplete);
+
+                var json = Encoding.UTF8.GetString(memoryStream.ToArray());
+                return json;
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace IPCommunicator.Models
+{
+    public class MessageInfo
+    {
+        public string Data { get; set; }
+
+        public string Header { get; set; }
+    }
+}

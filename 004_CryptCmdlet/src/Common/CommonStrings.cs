@@ -1,0 +1,7 @@
+namespace CryptCmdlet.Common
+{
+    public static class CommonStrings
+    {
+        public const string EncryptedPrefix = "enc:";
+    }
+}

@@ -1,0 +1,21 @@
+using ConnectorRequestRunner.Interfaces;
+using SharedModels.Interfaces;
+using SharedModels.Providers;
+
+namespace ConnectorRequestRunner.Builders
+{
+    class EventLogBuilder : IEventLogBuilder
+    {
+        string _name;
+
+        public IEventLogProvider Build()
+        {
+            return new SystemLogProvider(_name);
+        }
+
+        public void SetName(string name)
+        {
+            _name = name;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using LogCmdlet;
+
+namespace ConnectorRequestRunner.Builders
+{
+    class LogPathResolver : LogDBPathResolver
+    {
+        protected override string GetExecutingDirectoryName()
+        {
+            return Program.ExecutingDirectoryPath;
+        }
+    }
+}

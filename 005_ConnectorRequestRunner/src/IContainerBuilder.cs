@@ -1,0 +1,9 @@
+using Autofac;
+
+namespace ConnectorRequestRunner
+{
+    public interface IContainerBuilder
+    {
+        IContainer Create();
+    }
+}

@@ -1,0 +1,12 @@
+using ConnectorRequestRunner.Workers.Interfaces;
+using LogCmdlet.API.Interfaces;
+
+namespace ConnectorRequestRunner.Interfaces
+{
+    public interface IPowershellWorkerBuilder
+    {
+        void SetLogManager(ILogManager logManager);
+        void SetSecureStringTransformer(ISecureStringTransformer secureStringTransformer);
+        IPowershellWorker Build();
+    }
+}

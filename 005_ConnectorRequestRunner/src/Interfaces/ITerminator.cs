@@ -1,0 +1,8 @@
+namespace ConnectorRequestRunner.Interfaces
+{
+    public interface ITerminator
+    {
+        void Terminate(int code);
+        bool IsTerimnated { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ConnectorRequestRunner.Workers.Interfaces
+{
+    public interface ISecureStringTransformer
+    {
+        string SerializeSecureStingJsonParams(string json, IEnumerable<string> parameterSet);
+    }
+}

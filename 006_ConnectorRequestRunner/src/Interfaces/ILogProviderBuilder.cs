@@ -1,0 +1,10 @@
+using SharedModels.Interfaces;
+
+namespace ConnectorRequestRunner.Interfaces
+{
+    interface ILogProviderBuilder
+    {
+        void SetName(string name);
+        ILogProvider Build();
+    }
+}

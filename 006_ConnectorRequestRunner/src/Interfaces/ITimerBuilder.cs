@@ -1,0 +1,9 @@
+namespace ConnectorRequestRunner.Interfaces
+{
+    public interface ITimerBuilder
+    {
+        void SetTimeOut(double interval);
+
+        ITimer Build();
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+using ConnectorRequestRunner.Interfaces;
+
+namespace ConnectorRequestRunner
+{
+    public class Terminator : ITerminator
+    {
+        private static ITerminator _terminator;
+
+        static Terminator()
+        {
+            _terminator = new Terminator();
+        }
+
+        public static ITerminator Create()
+        {
+            return _terminator;
+        }
+
+        public bool IsTerimnated { get; private set; } 
+
+
+        public void Terminate(int code)
+        {
+            Environment.Exit(code);
+            IsTerimnated = true;
+        }
+    }
+}

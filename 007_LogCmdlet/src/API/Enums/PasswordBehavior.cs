@@ -1,0 +1,8 @@
+namespace LogCmdlet.API.Enums
+{
+    public enum PasswordBehavior
+    {
+        Hide,
+        Encrypt
+    }
+}

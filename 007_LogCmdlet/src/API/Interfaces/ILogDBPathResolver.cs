@@ -1,0 +1,7 @@
+namespace LogCmdlet.API.Interfaces
+{
+    public interface ILogDBPathResolver
+    {
+        string Path { get; }
+    }
+}

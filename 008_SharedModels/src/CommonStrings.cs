@@ -1,0 +1,8 @@
+namespace SharedModels
+{
+    public static class CommonStrings
+    {
+        public const string QuorumQueueType = "quorum";
+        public const string UrgentQueuePrefix = "URGENT_";
+    }
+}

@@ -1,0 +1,17 @@
+namespace SharedModels.LorneTixEntities
+{
+    public class EsbErrorToken
+    {
+
+        public string className { get; set; }
+
+        public string fieldName { get; set; }
+
+        public string message { get; set; }
+
+        public int lengthConstraint { get; set; }
+
+        public string value { get; set; }
+
+    }
+}

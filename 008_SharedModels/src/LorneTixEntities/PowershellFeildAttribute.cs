@@ -1,0 +1,7 @@
+namespace SharedModels.LorneTixEntities
+{
+    public class PowershellFeildAttribute
+    {
+        public string additionalProperties { get; set; }
+    }
+}

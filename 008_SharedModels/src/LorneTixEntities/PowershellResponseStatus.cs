@@ -1,0 +1,8 @@
+namespace SharedModels.LorneTixEntities
+{
+    public enum PowershellResponseStatus
+    {
+		SUCCESS,
+		FAILURE
+    }
+}

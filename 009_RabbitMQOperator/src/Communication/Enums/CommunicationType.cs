@@ -1,0 +1,8 @@
+namespace RabbitMQOperator.Communication.Enums
+{
+    internal enum CommunicationType
+    {
+        BroadcastDashboard = 1,
+        Data = 2
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace RabbitMQOperator.Entities.Attributes
+{
+	public class RabbitMQBrokerReconnectAttribute : Attribute
+	{
+		public RabbitMQBrokerReconnectAttribute()
+		{ }
+	}
+}

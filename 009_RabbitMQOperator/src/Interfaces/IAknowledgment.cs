@@ -1,0 +1,10 @@
+using System.Threading.Tasks;
+
+namespace RabbitMQOperator.Interfaces
+{
+    public interface IAknowledgment
+    {
+        Task AckAsync(object param);
+        Task NAckAsync(object param);
+    }
+}

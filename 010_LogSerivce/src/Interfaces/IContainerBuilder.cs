@@ -1,0 +1,12 @@
+/*
+ * Produces the dependency container the service resolves its components from.
+ */
+using Autofac;
+
+namespace LogSerivce.Interfaces
+{
+    public interface IContainerBuilder
+    {
+        IContainer Create();
+    }
+}

@@ -1,0 +1,12 @@
+/*
+ * Storage back end: Save consumes the queue and returns the entries it could not store.
+ */
+using System.Collections.Generic;
+
+namespace LogSerivce.Interfaces
+{
+    public interface ILogDBProvider
+    {
+        void Save(Queue<LogMessage> messages, out IEnumerable<LogMessage> unsuccessMessagess);
+    }
+}

@@ -1,0 +1,78 @@
+/*
+ * Appends log entries to the file named by the connection string, one JSON object per line. Before
+ * each batch the file is checked against the size limit. If it is too large, it is compressed away
+ * so the batch starts a new file.
+ */
+using LogSerivce.Interfaces;
+using SharedModels.Interfaces;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+
+namespace LogSerivce.ProvidersDB
+{
+    internal class JSONFileLogDBProvider : ILogDBProvider
+    {
+        private const int ErrorLogLevel = 3;
+
+        private string _connectionString;
+        private int _logSize;
+        private IEventLogProvider _eventLogProvider;
+        /// <summary>
+        /// Static, so every instance in the process takes turns on the file.
+        /// </summary>
+        private static object _lockObj = new object();
+
+        public JSONFileLogDBProvider(string connectionString, int logSize, IEventLogProvider eventLogProvider)
+        {
+            _connectionString = connectionString;
+            _eventLogProvider = eventLogProvider;
+            _logSize = logSize;
+        }
+
+        public void Save(Queue<LogMessage> messages, out IEnumerable<LogMessage> unsuccessMessagess)
+        {
+            var unSuccesfull = new List<LogMessage>();
+            unsuccessMessagess = unSuccesfull;
+
+            // Nothing to write, and the failure list stays empty.
+            if (messages == null || messages.Count == 0) { return; }
+
+            lock (_lockObj)
+            {
+                try
+                {
+                    FileInfo fileInfo = new FileInfo(_connectionString);
+                    // The limit is in megabytes: a log size of 10 means rotation once the file
+                    // reaches 10485760 bytes.
+                    if (fileInfo.Exists && fileInfo.Length >= _logSize * 1024 * 1024)
+                    {
+                        StaticHelpers.FileRotator.RotateFile(_connectionString);
+                    }
+
+                    using (StreamWriter sw = new StreamWriter(_connectionString, true, Encoding.UTF8))
+                    {
+                        while (messages.Count > 0)
+                        {
+                            var d = messages.Dequeue();
+                            // Each entry is serialized with all its public properties, one line
+                            // per entry.
+                            var jmess = Newtonsoft.Json.JsonConvert.SerializeObject(d);
+
+                            sw.WriteLine(jmess);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _eventLogProvider.WriteLog("Could not write log message: " + ex.ToString(), ErrorLogLevel);
+                    // Entries already dequeued and written are no longer in the queue, so only
+                    // those still waiting are returned for a retry.
+                    unSuccesfull.AddRange(messages);
+                }
+            }
+
+        }
+    }
+}
