@@ -38,10 +38,10 @@ namespace ConfigManager
             {
                 Config = CreateConfigObject();
                 SaveConfig();
-                Config.PropertyChanged += ConfigInstance_PropertyChanged;
             }
 
             LoadConfig();
+            Config.PropertyChanged += ConfigInstance_PropertyChanged;
             CreateFileWatcher();
         }
 

@@ -46,7 +46,7 @@ namespace IPCommunicator
 
                     if (pipeClient.IsConnected == true)
                     {
-                        pipeClient.ReadMode = PipeTransmissionMode.Message;
+                        pipeClient.ReadMode = PipeTransmissionMode.Byte;
 
                         //send request message to server
                         SendMessage(pipeClient, request);
@@ -64,7 +64,7 @@ namespace IPCommunicator
 
         private void SendMessage(NamedPipeClientStream namedPipeClient, string message)
         {
-            var request = Encoding.UTF8.GetBytes(message);
+            var request = Encoding.UTF8.GetBytes(message + "\n");
             namedPipeClient.Write(request, 0, request.Length);
         }
     }

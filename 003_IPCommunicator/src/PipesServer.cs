@@ -31,7 +31,7 @@ namespace IPCommunicator
 
             return Task.Factory.StartNew(() =>
             {
-                using (var pipeServer = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Message))
+                using (var pipeServer = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte))
                 {
                     // Wait for a client to connect
                     pipeServer.WaitForConnection();
@@ -53,7 +53,7 @@ namespace IPCommunicator
 
         private void SendResponse(NamedPipeServerStream namedPipeServer, MessageInfo response)
         {
-            string responseString = JsonConvert.SerializeObject(response);
+            string responseString = JsonConvert.SerializeObject(response) + "\n";
 
             byte[] buffer = Encoding.UTF8.GetBytes(responseString);
             namedPipeServer.Write(buffer, 0, buffer.Length);

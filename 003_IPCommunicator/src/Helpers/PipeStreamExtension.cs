@@ -11,13 +11,15 @@ namespace IPCommunicator.Helpers
             using (var memoryStream = new MemoryStream())
             {
                 var buffer = new byte[Constants.ChunkSize];
+                int count;
                 do
                 {
-                    var count = stream.Read(buffer, 0, buffer.Length);
+                    count = stream.Read(buffer, 0, buffer.Length);
 
                     memoryStream.Write(buffer, 0, count);
                 }
-                while (!stream.IsMessageComplete);
+                // a message ends with a newline, which a serialized message never holds
+                while (count > 0 && buffer[count - 1] != (byte)'\n');
 
                 var json = Encoding.UTF8.GetString(memoryStream.ToArray());
                 return json;

@@ -29,5 +29,13 @@ namespace SharedModels.Enums
 		/// Critical mode. Leads to process termination.
 		/// </summary>
 		Critical = 4,
+
+		/// <summary>
+		/// Above every level: nothing is logged.
+		/// </summary>
+		Off = 5,
+
+		// Other names of the same levels.
+		Trace = Debug, DEBUG = Debug, Information = Info, Warn = Warning, WARNING = Warning, ERROR = Error,
 	}
 }

@@ -165,7 +165,7 @@ namespace RabbitMQOperator.Entities
 			{
 				string encryptedValue = value.Substring("enc:".Length);
 
-				return _crypt.DecryptFromString(encryptedValue);
+				return _crypt.DecryptFromString(encryptedValue, null, null);
 			}
 
 			return value;

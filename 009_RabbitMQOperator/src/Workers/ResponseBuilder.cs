@@ -252,7 +252,7 @@ namespace RabbitMQOperator.Workers
 			}
 			public void SetResponseFailStatus()
 			{
-				_powershellDataResponse.status = PowershellResponseStatus.FAIL;
+				_powershellDataResponse.status = PowershellResponseStatus.FAILURE;
 				_powershellDataResponse.errorCode = PowershellResponseErrorCode.USER_ACTION;
 				_powershellDataResponse.success = false;
 				_powershellDataResponse.failure = true;

@@ -35,7 +35,7 @@ namespace LogCmdlet.API.Cmdlets
             if(String.IsNullOrWhiteSpace((LogCmdlet.Helpers.LogHelper.DBPathResolver ?? throw new Exception("LogHelper.DBPathResolver is NULL")).Path)) throw new Exception("dbPathResolver.Path is NULL");
 
             var logProvider = new ServiceLogProvider(cnf.ConnectorName);
-            using (var sysLogProvider = new SharedModels.Providers.SystemLogProvider(source: null))
+            using (var sysLogProvider = new SharedModels.Providers.SystemLogProvider(eventSourceName: null))
             {
                 using (var logManager = new LogManager(MinLogLevel, sysLogProvider, logProvider))
                 {

@@ -1,0 +1,9 @@
+namespace ConfigManager.Enums
+{
+    public enum ConfigPropertyType
+    {
+        String,
+        Number,
+        Bool
+    }
+}
