@@ -45,7 +45,11 @@ namespace ConnectorRequestRunner.Workers
             }
 
             InitialSessionState initialSessionState = InitialSessionState.CreateDefault2();
-            initialSessionState.ExecutionPolicy = ExecutionPolicy.Unrestricted;
+            // Execution policies exist on Windows only; elsewhere every script runs unrestricted.
+            if (OperatingSystem.IsWindows())
+            {
+                initialSessionState.ExecutionPolicy = ExecutionPolicy.Unrestricted;
+            }
 
             // Creating powerShell objeect
             PowerShell powerShell = PowerShell.Create(initialSessionState);
