@@ -61,9 +61,17 @@ namespace Tests
 
             var provider = new ServiceLogProvider(name);
             provider.WriteLog("stored by the service", 3, "tests", "r1");
-            for (int i = 0; i < 50 && !(File.Exists(dbPath) && ReadLogs(dbPath).Count > 0); i++)
+            for (int i = 0; i < 50; i++)
             {
                 Thread.Sleep(200);
+                try
+                {
+                    if (ReadLogs(dbPath).Count > 0) break;
+                }
+                catch (SqliteException)
+                {
+                    // the service has not made its table yet
+                }
             }
 
             service.StandardInput.WriteLine();
