@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using IPCommunicator;
 using IPCommunicator.Models;
+using LogSerivce;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -32,14 +33,14 @@ switch ($connectorOperation) {
             return Process.Start(info);
         }
 
-        private static async Task<JObject> Request(string part, string operation, string data = "{\"login\":\"jdoe\"}", params string[] secureAttributes)
+        private static async Task<JObject> Request(string part, string operation, string data = "{\"login\":\"jdoe\"}", string connectorName = "SampleConnector", params string[] secureAttributes)
         {
             var folder = TestHelper.TempFolder();
             File.WriteAllText(Path.Combine(folder, "Connector.ps1"), Script);
             var pipe = "req" + Guid.NewGuid().ToString("N");
             using var runner = part.StartsWith("005")
-                ? StartRunner(part, pipe, "0", "SampleConnector", "1", "10", folder, pipe, operation)
-                : StartRunner(part, pipe, "0", "SampleConnector", "1", "10", folder);
+                ? StartRunner(part, pipe, "0", connectorName, "1", "10", folder, pipe, operation)
+                : StartRunner(part, pipe, "0", connectorName, "1", "10", folder);
 
             var header = JsonConvert.SerializeObject(new { ConnectorOperation = operation, RequestID = pipe, SecureStringAttributes = secureAttributes });
             var client = new PipesClient(new IPCJsonReader(new IPCStringReader()));
@@ -83,11 +84,31 @@ switch ($connectorOperation) {
         }
 
         [Fact]
+        public async Task ScriptErrorsAndWarningsAreLoggedUnderTheWorkersMethod()
+        {
+            var name = "Runner" + Guid.NewGuid().ToString("N");
+            var host = new LogServiceWCF();
+            host.Start(name);
+            try
+            {
+                await Request("006_ConnectorRequestRunner", "Fail", connectorName: name);
+
+                var logged = LogServiceWorker.LogMessages.ToArray();
+                Assert.Contains(logged, m => m.Message.Contains("broken") && m.EventSource == "PowershellWorker.LogMessages");
+                Assert.Contains(logged, m => m.Message.Contains("careful") && m.EventSource == "PowershellWorker.LogMessages");
+            }
+            finally
+            {
+                host.Stop();
+            }
+        }
+
+        [Fact]
         public async Task SecureStringAttributeIsReplacedBeforeTheScriptSeesIt()
         {
             var data = "{\"attributes\":[{\"attributes\":[{\"name\":\"password\",\"values\":[{\"value\":\"p1\"}]},{\"name\":\"login\",\"values\":[{\"value\":\"jdoe\"}]}]}]}";
 
-            var result = await Request("005_ConnectorRequestRunner", "Echo", data, "password");
+            var result = await Request("005_ConnectorRequestRunner", "Echo", data, "SampleConnector", "password");
 
             var seen = JObject.Parse((string)result.SelectToken("UsersResponse[0]"));
             var value = (string)seen.SelectToken("attributes[0].attributes[0].values[0].value");

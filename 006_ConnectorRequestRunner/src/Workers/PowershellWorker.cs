@@ -126,7 +126,7 @@ namespace ConnectorRequestRunner.Workers
                 catch (Exception ex)
                 {
                     result.ErrorMessages.Add($"Exception at {TraceHelper.GetFullMethodName()} at invoking PowerShell - '{Environment.NewLine + ex.ToString() + Environment.NewLine}'");
-                    _logManager?.WriteDBLog(LogLevel.Error.ToInt32(), $"PowerShell exception {ex.ToString()}", requestId: ipHeader.RequestID);
+                    _logManager?.WriteDBLog(LogLevel.Error.ToInt32(), $"PowerShell exception {ex.ToString()}", requestID: ipHeader.RequestID);
                 }
 
                 var errors = GetErrors(powerShell.Streams);
@@ -164,7 +164,7 @@ namespace ConnectorRequestRunner.Workers
 
             foreach (var item in messages)
             {
-                _logManager?.WriteDBLog((int)logLevel, item, requestId: requestId);
+                _logManager?.WriteDBLog((int)logLevel, item, requestID: requestId);
             }
         }
 
