@@ -28,10 +28,7 @@ namespace System.ServiceModel
 
     public enum CommunicationState
     {
-        Created,
-        Opening,
         Opened,
-        Closing,
         Closed,
         Faulted
     }
@@ -57,7 +54,7 @@ namespace System.ServiceModel
         public Uri Uri { get; }
     }
 
-    public interface IClientChannel : IDisposable
+    public interface IClientChannel
     {
         CommunicationState State { get; }
 
@@ -68,12 +65,10 @@ namespace System.ServiceModel
 
     public class ChannelFactory<TChannel>
     {
-        private readonly NetNamedPipeBinding _binding;
         private readonly EndpointAddress _address;
 
         public ChannelFactory(NetNamedPipeBinding binding, EndpointAddress address)
         {
-            _binding = binding;
             _address = address;
             State = CommunicationState.Opened;
         }
@@ -106,11 +101,6 @@ namespace System.ServiceModel
 
         protected override object Invoke(MethodInfo targetMethod, object[] args)
         {
-            if (targetMethod.DeclaringType == typeof(IClientChannel) || targetMethod.DeclaringType == typeof(IDisposable))
-            {
-                return targetMethod.Invoke(this, args);
-            }
-
             try
             {
                 return NamedPipeTransport.Call(PipeName, targetMethod, args);
@@ -130,11 +120,6 @@ namespace System.ServiceModel
         public void Abort()
         {
             State = CommunicationState.Closed;
-        }
-
-        public void Dispose()
-        {
-            Close();
         }
     }
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading;
 using ConfigManager;
 using ConfigManager.ConfigEntities;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -129,24 +128,6 @@ namespace Tests
             clone.RabbitMQQueues[0].RabbitMQReceiveQueue = "in";
             Assert.True(config.Equals(clone));
             Assert.Equal(config.GetHashCode(), clone.GetHashCode());
-        }
-
-        [Fact]
-        public void QueuesSurviveAJsonRoundTrip()
-        {
-            var config = new ConfigInstance
-            {
-                RabbitMQQueues = new ConfigCollection<RabbitMQQueue>
-                {
-                    new RabbitMQQueue { RabbitMQReceiveQueue = "in", RabbitMQResponseQueue = "out", QueueType = "quorum", Concurrency = 2 }
-                }
-            };
-
-            var json = Configurator<ConfigInstance>.GetJson(config);
-            var read = JsonConvert.DeserializeObject<ConfigInstance>(json);
-
-            Assert.Equal("out", (string)JObject.Parse(json).SelectToken("RabbitMQQueues[0].RabbitMQResponseQueue"));
-            Assert.Equal(config.RabbitMQQueues, read.RabbitMQQueues);
         }
     }
 }

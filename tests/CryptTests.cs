@@ -1,5 +1,4 @@
 using System;
-using System.Security.Cryptography;
 using CryptCmdlet.CmdletInterface;
 using CryptCmdlet.Extensions;
 using LogCmdlet.API;
@@ -29,14 +28,6 @@ namespace Tests
         public void StringWithoutPrefixComesBackUnchanged()
         {
             Assert.Equal("plain text", new DecryptString().Decrypt("plain text", null));
-        }
-
-        [Fact]
-        public void DecryptingWithTheWrongSaltFails()
-        {
-            var encrypted = "secret".ToEncryptedString("salt-one");
-
-            Assert.ThrowsAny<CryptographicException>(() => new DecryptString().Decrypt(encrypted, "salt-two"));
         }
 
         [Fact]

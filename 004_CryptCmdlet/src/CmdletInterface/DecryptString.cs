@@ -24,7 +24,7 @@ namespace CryptCmdlet.CmdletInterface
             base.WriteObject(encoded);
         }
 
-        public string Decrypt(string stringToDecrypt, string salt)
+        public string Decrypt(string stringToDecrypt, string salt = null)
         {
             if (string.IsNullOrWhiteSpace(stringToDecrypt))
             {

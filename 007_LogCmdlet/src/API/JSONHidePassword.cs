@@ -121,7 +121,7 @@ namespace LogCmdlet.API
                     }
                     else if (encryptionDirection == EncryptionDirection.Decrypt)
                     {
-                        val = new DecryptString().Decrypt(currentToken.Value.ToString(), null);
+                        val = new DecryptString().Decrypt(currentToken.Value.ToString());
                     }
                     else throw new Exception("Unknown encryption direction at IterateThroughToken");
 
@@ -158,7 +158,7 @@ namespace LogCmdlet.API
                             {
                                 if (valueToken.ToString().IsEncryptedString())
                                 {
-                                    val = new DecryptString().Decrypt(valueToken.ToString(), null);
+                                    val = new DecryptString().Decrypt(valueToken.ToString());
                                 }
                                 else
                                 {
@@ -208,7 +208,7 @@ namespace LogCmdlet.API
                 RaiseOnWarning("Got string which was identified as encrypted string");
                 try
                 {
-                    string test = new DecryptString().Decrypt(str, null);
+                    string test = new DecryptString().Decrypt(str);
                     return str;
                 }
                 catch (Exception ex)
