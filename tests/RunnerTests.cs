@@ -68,30 +68,28 @@ switch ($connectorOperation) {
         }
 
         [Fact]
-        public async Task GroupsLoginResultsErrorsAndWarningsReachTheReply()
+        public async Task GroupsAndLoginResultsReachTheReply()
         {
             var groups = Request("005_ConnectorRequestRunner", "SearchGroups");
             var login = Request("005_ConnectorRequestRunner", "Login");
-            var failure = Request("006_ConnectorRequestRunner", "Fail");
 
             Assert.Equal("admins", (string)(await groups).SelectToken("GroupsResponse[0].name"));
             var password = (await login)["PasswordResponse"];
             Assert.False((bool)password["accountFound"]);
             Assert.True((bool)password["THROW_FAIL"]);
-            var failed = await failure;
-            Assert.Contains("broken", (string)failed["ErrorMessages"][0]);
-            Assert.Contains("careful", (string)failed["WarningMessages"][0]);
         }
 
         [Fact]
-        public async Task ScriptErrorsAndWarningsAreLoggedUnderTheWorkersMethod()
+        public async Task ScriptErrorsAndWarningsReachTheReplyAndTheLogUnderTheWorkersMethod()
         {
             var name = "Runner" + Guid.NewGuid().ToString("N");
             var host = new LogServiceWCF();
             host.Start(name);
             try
             {
-                await Request("006_ConnectorRequestRunner", "Fail", connectorName: name);
+                var failed = await Request("006_ConnectorRequestRunner", "Fail", connectorName: name);
+                Assert.Contains("broken", (string)failed["ErrorMessages"][0]);
+                Assert.Contains("careful", (string)failed["WarningMessages"][0]);
 
                 var logged = LogServiceWorker.LogMessages.ToArray();
                 Assert.Contains(logged, m => m.Message.Contains("broken") && m.EventSource == "PowershellWorker.LogMessages");
