@@ -26,7 +26,7 @@ namespace System.Diagnostics
 
         public string Source { get; set; }
 
-        public static string Folder
+        private static string Folder
         {
             get
             {

@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace System.ServiceProcess
 {
-    public class ServiceBase : IDisposable
+    public class ServiceBase
     {
         public string ServiceName { get; set; }
 
@@ -41,11 +41,6 @@ namespace System.ServiceProcess
 
         protected virtual void Dispose(bool disposing)
         {
-        }
-
-        public void Dispose()
-        {
-            Dispose(true);
         }
     }
 }
