@@ -50,7 +50,7 @@ namespace Tests
             var levels = new List<int>();
             var names = new List<string>();
             var levelSubscription = configurator.OnPropertyChanged(x => x.LogLevel).Subscribe(levels.Add);
-            configurator.OnPropertyChanged(x => x.ConnectorName).Subscribe(names.Add);
+            var nameSubscription = configurator.OnPropertyChanged(x => x.ConnectorName).Subscribe(names.Add);
 
             File.WriteAllText(path, "{\"ConnectorName\":\"Conn\",\"LogLevel\":4}");
             WaitFor(() => levels.Count > 0);
@@ -61,6 +61,25 @@ namespace Tests
 
             Assert.Equal(new[] { 4 }, levels);
             Assert.Empty(names);
+            configurator.Dispose();
+            nameSubscription.Dispose();
+        }
+
+        [Fact]
+        public void BareFileNameIsLoadedFromTheWorkingFolder()
+        {
+            var name = "Connector-" + Guid.NewGuid().ToString("N") + ".config";
+            File.WriteAllText(name, "{\"ConnectorName\":\"Bare\"}");
+            try
+            {
+                using var configurator = new Configurator<ConfigInstance>(name);
+
+                Assert.Equal("Bare", configurator.Config.ConnectorName);
+            }
+            finally
+            {
+                File.Delete(name);
+            }
         }
 
         [Fact]
@@ -112,6 +131,15 @@ namespace Tests
 
             Assert.True(first.Equals(new ConfigInstance { ConnectorName = "Conn", LogDBType = "sqlite" }));
             Assert.False(first.Equals(new ConfigInstance { ConnectorName = "conn", LogDBType = "SQLite" }));
+        }
+
+        [Fact]
+        public void ToStringLeavesThePasswordOut()
+        {
+            var text = new ConfigInstance { RabbitMQHost = "broker", RabbitMQPassword = "s3cret" }.ToString();
+
+            Assert.Contains("RabbitMQHost = broker", text);
+            Assert.DoesNotContain("s3cret", text);
         }
 
         [Fact]

@@ -39,6 +39,8 @@ namespace Tests
             Assert.Equal(encrypted, encrypted.ToEncryptedString());
             Assert.True(encrypted.TryToDecrypt(out var decrypted));
             Assert.Equal("secret", decrypted);
+            Assert.True("secret".ToEncryptedString("pepper").TryToDecrypt(out var salted, "pepper"));
+            Assert.Equal("secret", salted);
         }
 
         [Fact]

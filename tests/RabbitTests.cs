@@ -32,9 +32,11 @@ namespace Tests
             await using var channel = await connection.CreateChannelAsync();
             await channel.QueueDeclareAsync(queue, durable: false, exclusive: false, autoDelete: true);
             var requestParams = JsonConvert.SerializeObject(new { RequestId = "r1", IdentityValue = "jdoe", TypeId = "org.example.SearchUsersRequest", QueueName = queue, CorrelationID = "c1" });
+            var otherTypeParams = JsonConvert.SerializeObject(new { RequestId = "r2", TypeId = "org.example.Ping", QueueName = queue });
 
             TestHelper.RunPowerShell($"Import-Module '{typeof(RabbitMQResponseCmdLet).Assembly.Location}';"
-                + $"Send-ToLorneTix -UserResult '[{{\"login\":\"jdoe\"}}]' -Operation SearchUsers -RequestParamsJson '{requestParams}'");
+                + $"Send-ToLorneTix -UserResult '[{{\"login\":\"jdoe\"}}]' -Operation SearchUsers -RequestParamsJson '{requestParams}';"
+                + $"Send-ToLorneTix -Operation Ping -RequestParamsJson '{otherTypeParams}'");
 
             var message = await channel.BasicGetAsync(queue, autoAck: true);
             var body = JObject.Parse(Encoding.UTF8.GetString(message.Body.ToArray()));
@@ -44,23 +46,34 @@ namespace Tests
             Assert.Equal("SearchUsers", Encoding.UTF8.GetString((byte[])message.BasicProperties.Headers["API_NAME"]));
             Assert.Equal("org.example.SearchUsersResponse", Encoding.UTF8.GetString((byte[])message.BasicProperties.Headers["__TypeId__"]));
             Assert.Equal("c1", message.BasicProperties.CorrelationId);
+            var other = await channel.BasicGetAsync(queue, autoAck: true);
+            Assert.Equal("org.example.Ping", Encoding.UTF8.GetString((byte[])other.BasicProperties.Headers["__TypeId__"]));
         }
 
         [Fact]
         public void ConnectionParamsDecryptClampAndNeedAQueue()
         {
             var crypt = new SymmetricCrypt(new DPAIPWorker());
-            var config = new ConfigInstance { RabbitMQHost = "localhost".ToEncryptedString(), RabbitMQPassword = "guest".ToEncryptedString(), RabbitMQUsername = "guest", RabbitMQVhost = "/", RabbitMQPort = 65535 };
+            var config = new ConfigInstance { ConnectorName = "Conn", RabbitMQHost = "localhost".ToEncryptedString(), RabbitMQPassword = "guest".ToEncryptedString(), RabbitMQUsername = "guest", RabbitMQVhost = "/", RabbitMQPort = 65535 };
 
             var many = new RabbitMQConnectionParams(new ConnectionConfig(config, new RabbitMQQueue { RabbitMQReceiveQueue = "in", RabbitMQResponseQueue = "out", Concurrency = 40 }), crypt);
+            config.RabbitMQPort = 0;
             var none = new RabbitMQConnectionParams(new ConnectionConfig(config, new RabbitMQQueue { RabbitMQResponseQueue = "out" }), crypt);
 
             Assert.Equal("localhost", many.BrokerHost);
             Assert.Equal("guest", many.BrokerPassword);
-            Assert.Equal(5672, many.Port);
+            Assert.Equal(65535, many.Port);
+            Assert.Equal(5672, none.Port);
             Assert.Equal(16, many.PrefetchCount);
             Assert.Equal(1, none.PrefetchCount);
-            Assert.Equal(many, many.DeepCopy());
+            Assert.Equal(none, none.DeepCopy());
+            Assert.Equal("Conn", new RabbitMQBroadcastConnectionParams(many).ConnectorName);
+            many.ExchangeName = "exchange";
+            many.Durable = false;
+            var copy = many.DeepCopy();
+            Assert.Equal(many, copy);
+            Assert.Equal("exchange", copy.ExchangeName);
+            Assert.False(copy.Durable);
             Assert.Throws<ArgumentException>(() => new RabbitMQConnectionParams(new ConnectionConfig(config, new RabbitMQQueue()), crypt));
         }
 

@@ -463,12 +463,14 @@ namespace ConfigManager
             {
                 // A change is seen when the counts differ, null counting as different from any
                 // count, or when the new list holds an entry missing from the current one,
-                // ignoring case. For example, ["A","b"] replaced by ["a","B"] has equal counts and
-                // no missing entry, so nothing is stored and no event fires. Order is likewise
-                // ignored. The Except call only runs when the counts match and value is non-null,
-                // which means the current list is non-null too.
+                // ignoring case, or the current list holds one missing from the new list. For example,
+                // ["A","b"] replaced by ["a","B"] has equal counts and no missing entry, so nothing is
+                // stored and no event fires, while ["a","a"] replacing ["a","b"] is a change. Order
+                // is likewise ignored. The Except calls only run when the counts match and value is
+                // non-null, which means the current list is non-null too.
                 if (value?.Count != _secureStringAttributes?.Count
-                    || value != null && value.Except(_secureStringAttributes, StringComparer.OrdinalIgnoreCase).Any())
+                    || value != null && value.Except(_secureStringAttributes, StringComparer.OrdinalIgnoreCase).Any()
+                    || value != null && _secureStringAttributes.Except(value, StringComparer.OrdinalIgnoreCase).Any())
                 {
                     // The caller's list reference is kept, not a copy, so the caller's later edits
                     // to that list show up here without any event.
@@ -531,7 +533,7 @@ namespace ConfigManager
             // Joins the settings into one string and hashes that. Null strings join as empty text
             // and bools render as True or False. For example, name "A", RabbitMQ enabled and save
             // disabled begin the text as "A,True,False,". Commas separate only the first ten
-            // parts; the rest run together.
+            // parts; the rest run together. LogDBType is upper-cased, as Equals ignores its case.
             return (ConnectorName + "," +
                 $"{IsRabbitMQEnabled}," +
                 $"{IsSaveRequestEnabled}," +
@@ -551,7 +553,7 @@ namespace ConfigManager
                 $"{LogSearchResponses}" +
                 $"{IsCleanupTaskActive}" +
                 $"{FlushTimer}" +
-                LogDBType +
+                LogDBType?.ToUpperInvariant() +
                 LogDBConnectionString +
                 $"{DisableManSysHealthcheckRequests}").GetHashCode();
         }
@@ -561,14 +563,15 @@ namespace ConfigManager
             // The labels are fixed text. IsRabbitMQEnabled appears as
             // IsBroadcastStatusResponseEnabled and IsStatusLogEnabled as IsPingLogOnDebugEnabled,
             // so search output by these labels. From RabbitMQVhost onward the parts run together
-            // with no separators, and the last four values carry no label.
+            // with no separators, and the last four values carry no label. The password is never
+            // shown.
             return "ConnectorName = " + ConnectorName + "; " +
                 $"IsBroadcastStatusResponseEnabled = {IsRabbitMQEnabled}; " +
                 $"IsSaveRequestEnabled = {IsSaveRequestEnabled}; " +
                 $"IsPingLogOnDebugEnabled = {IsStatusLogEnabled}; " +
                 $"LogLevel = {LogLevel}; " +
                 "RabbitMQHost = " + RabbitMQHost + "; " +
-                "RabbitMQPassword = " + RabbitMQPassword + ";" +
+                "RabbitMQPassword = ********;" +
                 $"RabbitMQPort = {RabbitMQPort}; " +
                 "RabbitMQQueues [ " + RabbitMQQueues?.ToString() + " ]; " +
                 "RabbitMQUsername = " + RabbitMQUsername + "; " +

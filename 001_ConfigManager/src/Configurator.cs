@@ -31,7 +31,7 @@ namespace ConfigManager
             if (string.IsNullOrWhiteSpace(_configFilePath))
             {
                 OnConfigError?.Invoke(this, "configPath cannot be empty at Configurator ctor".ToLogRecordEntity("Configurator.ctor", new ArgumentNullException(nameof(configPath))));
-                return;
+                throw new ArgumentNullException(nameof(configPath), "configPath cannot be empty at Configurator ctor");
             }
 
             if (!File.Exists(_configFilePath))
@@ -141,7 +141,7 @@ namespace ConfigManager
                 OnDebugLog?.Invoke(this, "Exited RemoveFileWatcher".ToLogRecordEntity(methodName));
             }
 
-            _watcher = new FileSystemWatcher(Path.GetDirectoryName(_configFilePath))
+            _watcher = new FileSystemWatcher(Path.GetDirectoryName(Path.GetFullPath(_configFilePath)))
             {
                 NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size,
                 Filter = Path.GetFileName(_configFilePath)
@@ -445,11 +445,17 @@ namespace ConfigManager
                 };
 
             var subscriber = new Subscriber(propertyInfo.Name, action);
-            _subscribers.Add(subscriber);
+            lock (SimpleLock)
+            {
+                _subscribers.Add(subscriber);
+            }
 
             resolver.OnDisposable += (o, e) =>
                 {
-                    _subscribers.Remove(subscriber);
+                    lock (SimpleLock)
+                    {
+                        _subscribers?.Remove(subscriber);
+                    }
                     subscriber.Dispose();
                 };
 

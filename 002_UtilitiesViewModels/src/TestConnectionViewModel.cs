@@ -229,11 +229,11 @@ namespace Utilities.ViewModels
             }
 
             var fileName = openFileDialog.FileName;
-            var fileText = File.ReadAllText(fileName);
 
             dynamic deserializedObject;
             try
             {
+                var fileText = File.ReadAllText(fileName);
                 // Deserializing to object yields a JSON token that is read through dynamic below;
                 // empty text or a literal null gives null instead of an exception, hence the
                 // separate check.
@@ -250,20 +250,29 @@ namespace Utilities.ViewModels
                 return;
             }
 
-            // Values are read by key name; the virtual host comes from the key RabbitMQVhost,
-            // spelled with a lower-case h.
-            RabbitMQHost = deserializedObject.RabbitMQHost;
-            RabbitMQUsername = deserializedObject.RabbitMQUsername;
-            RabbitMQPassword = deserializedObject.RabbitMQPassword;
-            RabbitMQPort = deserializedObject.RabbitMQPort;
-            RabbitMQVHost = deserializedObject.RabbitMQVhost;
-            string isTLSEnabled = deserializedObject.IsTLSEnabled;
-            // The flag is compared as text ignoring case, so "true" or "TRUE" turns TLS on, while
-            // any other text, or null from a missing key, leaves it off.
-            RabbitMQUseTLS = string.Equals(isTLSEnabled, "true", StringComparison.OrdinalIgnoreCase);
-            // Only the first entry of RabbitMQQueues is used, and only its RabbitMQReceiveQueue
-            // value.
-            RabbitMQQueue = deserializedObject.RabbitMQQueues[0].RabbitMQReceiveQueue;
+            try
+            {
+                // Values are read by key name; the virtual host comes from the key RabbitMQVhost,
+                // spelled with a lower-case h.
+                RabbitMQHost = deserializedObject.RabbitMQHost;
+                RabbitMQUsername = deserializedObject.RabbitMQUsername;
+                RabbitMQPassword = deserializedObject.RabbitMQPassword;
+                RabbitMQPort = deserializedObject.RabbitMQPort;
+                RabbitMQVHost = deserializedObject.RabbitMQVhost;
+                string isTLSEnabled = deserializedObject.IsTLSEnabled;
+                // The flag is compared as text ignoring case, so "true" or "TRUE" turns TLS on, while
+                // any other text, or null from a missing key, leaves it off.
+                RabbitMQUseTLS = string.Equals(isTLSEnabled, "true", StringComparison.OrdinalIgnoreCase);
+                // Only the first entry of RabbitMQQueues is used, and only its RabbitMQReceiveQueue
+                // value.
+                RabbitMQQueue = deserializedObject.RabbitMQQueues[0].RabbitMQReceiveQueue;
+            }
+            catch (Exception e)
+            {
+                // A missing port, or a missing or empty queue list, is reported instead of ending
+                // the application; the fields read before it keep their new values.
+                MessageBox.Show(string.Format("Cannot load config file {0} - {1}", fileName, e), "Error", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            }
             BN_TestConnection.RaiseCanExecuteChanged();
         }
 

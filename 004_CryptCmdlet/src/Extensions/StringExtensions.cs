@@ -10,7 +10,7 @@ namespace CryptCmdlet.Extensions
 
         public static bool IsEncryptedString(this string text) => text?.StartsWith("enc:", StringComparison.OrdinalIgnoreCase) ?? false;
 
-        public static bool TryToDecrypt(this string input, out string decrypted)
+        public static bool TryToDecrypt(this string input, out string decrypted, string salt = null)
         {
             decrypted = null;
 
@@ -28,7 +28,7 @@ namespace CryptCmdlet.Extensions
 
             try
             {
-                decrypted = _symmetricCrypt.DecryptFromString(input.Substring("enc:".Length), null, null);
+                decrypted = _symmetricCrypt.DecryptFromString(input.Substring("enc:".Length), null, salt);
                 return true;
             }
             catch (Exception)

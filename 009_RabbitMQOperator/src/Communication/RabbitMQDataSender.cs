@@ -27,8 +27,9 @@ namespace RabbitMQOperator.Communication
                 requestId: requestId);
             // Strip the Request suffix from the requestType to create
             // the responseType
-            var idx = typeId.LastIndexOf("Request");
-            var responseType = typeId.Substring(0, idx) + "Response";
+            // A type id without the Request word is kept as it is
+            var idx = typeId?.LastIndexOf("Request") ?? -1;
+            var responseType = idx < 0 ? typeId : typeId.Substring(0, idx) + "Response";
             _logManager?.WriteDBLog(
                 type: LogMessageType.Info,
                 message: $"Replaced response suffix (Request->Response) = '{responseType}'",

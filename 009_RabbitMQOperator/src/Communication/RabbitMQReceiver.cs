@@ -386,7 +386,7 @@ namespace RabbitMQOperator.Communication
         {
             if (param == null)
             {
-                OnError.Invoke(this, $"Received null param at Ack. Skiping Ack operation");
+                OnError?.Invoke(this, $"Received null param at Ack. Skiping Ack operation");
                 return;
             }
 
@@ -397,7 +397,7 @@ namespace RabbitMQOperator.Communication
             }
             else
             {
-                OnError.Invoke(this, $"Cannot ACK delivery tag '{deliveryTag}' due to _channel is NULL");
+                OnError?.Invoke(this, $"Cannot ACK delivery tag '{deliveryTag}' due to _channel is NULL");
                 return;
             }
         }
@@ -406,7 +406,7 @@ namespace RabbitMQOperator.Communication
         {
             if (param == null)
             {
-                OnError.Invoke(this, $"Received null param at NAck. Skiping NAck operation");
+                OnError?.Invoke(this, $"Received null param at NAck. Skiping NAck operation");
                 return;
             }
             ulong deliveryTag = (ulong)param;
@@ -416,7 +416,7 @@ namespace RabbitMQOperator.Communication
             }
             else
             {
-                OnError.Invoke(this, $"Cannot NACK delivery tag '{deliveryTag}' due to _channel is NULL");
+                OnError?.Invoke(this, $"Cannot NACK delivery tag '{deliveryTag}' due to _channel is NULL");
                 return;
             }
         }

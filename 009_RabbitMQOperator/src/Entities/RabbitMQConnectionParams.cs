@@ -112,7 +112,7 @@ namespace RabbitMQOperator.Entities
 
 			IsTLSEnabled = isTLSEnabled;
 
-			if (port > 0 && port < 65535)
+			if (port > 0 && port <= 65535)
 			{
 				Port = port;
 			}
@@ -139,7 +139,8 @@ namespace RabbitMQOperator.Entities
 
 		public RabbitMQConnectionParams DeepCopy()
 		{
-			var deepCopy = new RabbitMQConnectionParams(_connectionConfig.Clone(), _crypt);
+			var deepCopy = new RabbitMQConnectionParams(this);
+			deepCopy._connectionConfig = _connectionConfig.Clone();
 			
 			if (Arguments != null)
 			{
@@ -187,6 +188,15 @@ namespace RabbitMQOperator.Entities
 			Port = connectionParams.Port;
 			PrefetchCount = connectionParams.PrefetchCount;
 			IsTLSEnabled = connectionParams.IsTLSEnabled;
+			ExchangeName = connectionParams.ExchangeName;
+			RoutingKey = connectionParams.RoutingKey;
+			Exclusive = connectionParams.Exclusive;
+			AutoDelete = connectionParams.AutoDelete;
+			Durable = connectionParams.Durable;
+			QueueType = connectionParams.QueueType;
+			Arguments = new Dictionary<string, object>(connectionParams.Arguments);
+			_connectionConfig = connectionParams._connectionConfig;
+			_crypt = connectionParams._crypt;
 		}
 
 		public override bool Equals(object obj)
@@ -208,12 +218,12 @@ namespace RabbitMQOperator.Entities
 				return false;
 			}
 
-			return BrokerHost.Equals(objAsConnParams.BrokerHost, StringComparison.InvariantCultureIgnoreCase)
-				&& BrokerUsername.Equals(objAsConnParams.BrokerUsername, StringComparison.InvariantCultureIgnoreCase)
-				&& BrokerPassword.Equals(objAsConnParams.BrokerPassword, StringComparison.InvariantCultureIgnoreCase)
-				&& BrokerVirtualHost.Equals(objAsConnParams.BrokerVirtualHost, StringComparison.InvariantCultureIgnoreCase)
-				&& ResponseQueueName.Equals(objAsConnParams.ResponseQueueName, StringComparison.InvariantCultureIgnoreCase)
-				&& ReceiveQueueName.Equals(objAsConnParams.ReceiveQueueName, StringComparison.InvariantCultureIgnoreCase)
+			return string.Equals(BrokerHost, objAsConnParams.BrokerHost, StringComparison.InvariantCultureIgnoreCase)
+				&& string.Equals(BrokerUsername, objAsConnParams.BrokerUsername, StringComparison.InvariantCultureIgnoreCase)
+				&& string.Equals(BrokerPassword, objAsConnParams.BrokerPassword, StringComparison.InvariantCultureIgnoreCase)
+				&& string.Equals(BrokerVirtualHost, objAsConnParams.BrokerVirtualHost, StringComparison.InvariantCultureIgnoreCase)
+				&& string.Equals(ResponseQueueName, objAsConnParams.ResponseQueueName, StringComparison.InvariantCultureIgnoreCase)
+				&& string.Equals(ReceiveQueueName, objAsConnParams.ReceiveQueueName, StringComparison.InvariantCultureIgnoreCase)
 				&& Port == objAsConnParams.Port
 				&& IsTLSEnabled == objAsConnParams.IsTLSEnabled
 				&& PrefetchCount == objAsConnParams.PrefetchCount;
@@ -221,7 +231,7 @@ namespace RabbitMQOperator.Entities
 
 		public override int GetHashCode()
 		{
-			return (BrokerHost ?? string.Empty + BrokerUsername).GetHashCode();
+			return StringComparer.InvariantCultureIgnoreCase.GetHashCode((BrokerHost ?? string.Empty) + BrokerUsername);
 		}
 	}
 }
