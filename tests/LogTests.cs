@@ -7,6 +7,7 @@ using System.Threading;
 using LogCmdlet;
 using LogCmdlet.API;
 using LogCmdlet.API.Cmdlets;
+using LogCmdlet.API.Enums;
 using LogSerivce;
 using LogSerivce.ProvidersDB;
 using Microsoft.Data.Sqlite;
@@ -114,6 +115,10 @@ namespace Tests
             Assert.Equal("************", (string)hidden["password"]);
             Assert.Equal("jdoe", (string)hidden["login"]);
             Assert.Equal("p1", (string)JObject.Parse(restored.Single().ToString())["password"]);
+
+            var unhidden = new SaveSimulation { RequestString = request, FunctionName = "Search", ConnectorFolder = folder, PasswordBehavior = (PasswordBehavior)2 };
+            Assert.ThrowsAny<Exception>(() => unhidden.Invoke<object>().ToList());
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(folder, "Simulation")).Length);
         }
 
         [Fact]
@@ -176,6 +181,15 @@ namespace Tests
             new JSONFileLogDBProvider(file, 0, events).Save(new Queue<LogMessage>(new[] { Entry("c") }), out _);
             Assert.True(File.Exists(file + ".gz"));
             Assert.Equal("c", (string)JObject.Parse(File.ReadAllLines(file).Single())["Message"]);
+
+            // a hidden file is not archived, so it is kept whole
+            var hidden = Path.Combine(Path.GetDirectoryName(file), ".hidden.json");
+            new JSONFileLogDBProvider(hidden, 0, events).Save(new Queue<LogMessage>(new[] { Entry("d") }), out _);
+            new JSONFileLogDBProvider(hidden, 0, events).Save(new Queue<LogMessage>(new[] { Entry("e") }), out _);
+            Assert.Equal(2, File.ReadAllLines(hidden).Length);
+
+            new JSONFileLogDBProvider("/dev/full", 1, events).Save(new Queue<LogMessage>(new[] { Entry("f"), Entry("g") }), out failed);
+            Assert.Equal(new[] { "f", "g" }, failed.Select(m => m.Message));
         }
 
         [Fact]
@@ -193,6 +207,19 @@ namespace Tests
             provider.Save(new Queue<LogMessage>(failed), out failed);
             Assert.Empty(failed);
             Assert.Equal(new object[] { "first", 2, "r1" }, ReadLogs(dbPath).Single());
+
+            var handles = OpenHandles(dbPath);
+            provider.Save(new Queue<LogMessage>(new[] { Entry("second") }), out _);
+            provider.Save(new Queue<LogMessage>(new[] { Entry("third") }), out _);
+            Assert.True(OpenHandles(dbPath) <= handles + 1);
+
+            new SQLiteLogDBProvider("Data Source=" + dbPath + ";Mode=ReadOnly", 10, new SystemLogProvider("tests")).Save(new Queue<LogMessage>(new[] { Entry("x"), Entry("y") }), out failed);
+            Assert.Equal(new[] { "x", "y" }, failed.Select(m => m.Message));
+        }
+
+        private static int OpenHandles(string path)
+        {
+            return Directory.GetFiles("/proc/self/fd").Count(fd => new FileInfo(fd).LinkTarget == path);
         }
 
         [Fact]

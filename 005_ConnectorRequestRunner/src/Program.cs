@@ -52,6 +52,9 @@ namespace ConnectorRequestRunner
 
         private static string _requestID;
 
+        // the timer thread and the main thread may both reach shutdown
+        private static readonly object _shutdownLock = new object();
+
         public static async Task Main(string[] args)
         {
             _container = AutofacContainerBuilder.BuildContainer();
@@ -158,42 +161,45 @@ namespace ConnectorRequestRunner
         // the shutdown method
         private static void ShutdownApp(int exitCode)
         {
-            // if already terminated quit
-            if (_terminator?.IsTerimnated ?? false)
+            lock (_shutdownLock)
             {
-                return;
+                // if already terminated quit
+                if (_terminator?.IsTerimnated ?? false)
+                {
+                    return;
+                }
+
+                // stop the timer
+                _timer?.Stop();
+
+                // unsubscribe the event
+                if (_timer != null)
+                {
+                    _timer.Tick -= TimeoutTimer_Tick;
+                }
+
+                // dispose and nullify the timer so that it gets garbage collected quickly
+                _timer?.Dispose();
+                _timer = null;
+
+                _logManager?.LogDataOrNonDebugBroadcast(
+                    LogLevel.Information,
+                    $"Exiting reuest runner app with code '{exitCode}'",
+                    ReflectionHelper.GetFullMethodName(),
+                    requestId: _requestID,
+                    requestType: _requestType);
+
+                // cleanup log manager
+                _logManager?.Dispose();
+                _logManager = null;
+
+                // terminate the process
+                _terminator?.Terminate(exitCode);
+
+                // dispose the container
+                _container?.Dispose();
+                _container = null;
             }
-
-            // stop the timer
-            _timer?.Stop();
-
-            // unsubscribe the event
-            if (_timer != null)
-            {
-                _timer.Tick -= TimeoutTimer_Tick;
-            }
-
-            // dispose and nullify the timer so that it gets garbage collected quickly
-            _timer?.Dispose();
-            _timer = null;
-
-            _logManager?.LogDataOrNonDebugBroadcast(
-                LogLevel.Information,
-                $"Exiting reuest runner app with code '{exitCode}'",
-                ReflectionHelper.GetFullMethodName(),
-                requestId: _requestID,
-                requestType: _requestType);
-
-            // cleanup log manager
-            _logManager?.Dispose();
-            _logManager = null;
-
-            // terminate the process
-            _terminator?.Terminate(exitCode);
-
-            // dispose the container
-            _container?.Dispose();
-            _container = null;
         }
 
         // the timer tick event
@@ -265,8 +271,8 @@ namespace ConnectorRequestRunner
 
         public void Terminate(int code)
         {
-            Environment.Exit(code);
             IsTerimnated = true;
+            Environment.Exit(code);
         }
     }
 }

@@ -53,6 +53,8 @@ namespace ConnectorRequestRunner
         static ITimer _timer;
         static IContainer _container;
         static ITerminator _terminator;
+        // the timer thread and the main thread may both reach shutdown
+        static readonly object _shutdownLock = new object();
 
         public static async Task Main(string[] args)
         {
@@ -120,29 +122,32 @@ namespace ConnectorRequestRunner
 
         private static void ShutdownApp(int exitCode)
         {
-            if (_terminator?.IsTerimnated ?? false)
+            lock (_shutdownLock)
             {
-                return;
+                if (_terminator?.IsTerimnated ?? false)
+                {
+                    return;
+                }
+
+                _timer?.Stop();
+                if (_timer != null)
+                {
+                    _timer.Tick -= TimeoutTimer_Tick;
+                }
+
+                _timer?.Dispose();
+                _timer = null;
+
+                _logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), $"Exiting reuest runner app with code '{exitCode}'");
+                _logManager?.Dispose();
+                // Call last, disposes context (DB log processor)
+                _logManager = null;
+
+                _terminator?.Terminate(exitCode);
+
+                _container?.Dispose();
+                _container = null;
             }
-
-            _timer?.Stop();
-            if (_timer != null)
-            {
-                _timer.Tick -= TimeoutTimer_Tick;
-            }
-
-            _timer?.Dispose();
-            _timer = null;
-
-            _logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), $"Exiting reuest runner app with code '{exitCode}'");
-            _logManager?.Dispose();
-            // Call last, disposes context (DB log processor)
-            _logManager = null;
-
-            _terminator?.Terminate(exitCode);
-
-            _container?.Dispose();
-            _container = null;
         }
 
         private static void TimeoutTimer_Tick(object sender, EventArgs e)

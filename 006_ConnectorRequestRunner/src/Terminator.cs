@@ -22,8 +22,8 @@ namespace ConnectorRequestRunner
 
         public void Terminate(int code)
         {
-            Environment.Exit(code);
             IsTerimnated = true;
+            Environment.Exit(code);
         }
     }
 }

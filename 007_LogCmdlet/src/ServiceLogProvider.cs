@@ -142,7 +142,8 @@ namespace LogCmdlet
                     }
                     catch (Exception ex)
                     {
-                        OnError(this, ex);
+                        OnError?.Invoke(this, ex);
+                        throw;
                     }
                 }
             }

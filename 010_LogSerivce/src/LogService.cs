@@ -142,26 +142,30 @@ namespace LogSerivce
         }
 
         /// <summary>
-        /// The flag is set first, so a tick that reaches its check afterwards returns at once.
+        /// Runs under the tick's lock, so a flush in progress ends first. The flag is set first, so
+        /// a tick that reaches its check afterwards returns at once.
         /// Closing the log service closes the pipe host. Disposing the container also disposes the
         /// timer it created, which detaches Tick.
         /// </summary>
         private void DisposeService() 
         {
-            if (!_isDisposed)
+            lock (_lock)
             {
-                _isDisposed = true;
-
-                if (_logService != null)
+                if (!_isDisposed)
                 {
-                    _logService.Dispose();
-                    _logService = null;
-                }
+                    _isDisposed = true;
 
-                if (_container != null)
-                {
-                    _container.Dispose();
-                    _container = null;
+                    if (_logService != null)
+                    {
+                        _logService.Dispose();
+                        _logService = null;
+                    }
+
+                    if (_container != null)
+                    {
+                        _container.Dispose();
+                        _container = null;
+                    }
                 }
             }
         }

@@ -193,7 +193,15 @@ namespace ConnectorRequestRunner.Workers
                                 {
                                     string jsonString = passwordResult.ToString();
 
-                                    powerShellExecutionResult.PasswordResponse = passwordResult.ToObject<PowershellLoginOperationResponse>();
+                                    try
+                                    {
+                                        powerShellExecutionResult.PasswordResponse = passwordResult.ToObject<PowershellLoginOperationResponse>();
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        powerShellExecutionResult.ErrorMessages.Add($"Cannot convert password validation response - {e.Message}");
+                                        break;
+                                    }
 
                                     _logManager?.LogDataOrNonDebugBroadcast(
                                         LogLevel.Information,
@@ -286,7 +294,8 @@ namespace ConnectorRequestRunner.Workers
                     message,
                     ReflectionHelper.GetFullMethodName(),
                     requestId: requestId,
-                    requestType: requestType);
+                    requestType: requestType,
+                    isStatusLogEnabled: isStatusLogEnabled);
             }
         }
 

@@ -44,6 +44,7 @@ namespace ConnectorRequestRunner.Timers
 
             _timer?.Dispose();
             _timer = null;
+            IsDisposed = true;
         }
 
         public void Start()

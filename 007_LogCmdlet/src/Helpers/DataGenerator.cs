@@ -10,7 +10,7 @@ namespace LogCmdlet.Helpers
         {
             if (minLength < 0) minLength = 0;
 
-            int length = random.Next(minLength, maxLength);
+            int length = random.Next(minLength, maxLength + 1);
 
             return new string(Enumerable.Repeat("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789!@#$%^&*()aqwertyuiop[]';lkjhgfdsazxcvbnm,./", length)
               .Select(s => s[random.Next(s.Length)]).ToArray());

@@ -46,29 +46,30 @@ namespace LogSerivce.ProvidersDB
                     FileInfo fileInfo = new FileInfo(_connectionString);
                     // The limit is in megabytes: a log size of 10 means rotation once the file
                     // reaches 10485760 bytes.
-                    if (fileInfo.Exists && fileInfo.Length >= _logSize * 1024 * 1024)
+                    if (fileInfo.Exists && fileInfo.Length >= _logSize * 1024L * 1024)
                     {
                         StaticHelpers.FileRotator.RotateFile(_connectionString);
                     }
 
-                    using (StreamWriter sw = new StreamWriter(_connectionString, true, Encoding.UTF8))
+                    using (StreamWriter sw = new StreamWriter(_connectionString, true, Encoding.UTF8) { AutoFlush = true })
                     {
                         while (messages.Count > 0)
                         {
-                            var d = messages.Dequeue();
+                            var d = messages.Peek();
                             // Each entry is serialized with all its public properties, one line
-                            // per entry.
+                            // per entry, and leaves the queue once its line is on disk.
                             var jmess = Newtonsoft.Json.JsonConvert.SerializeObject(d);
 
                             sw.WriteLine(jmess);
+                            messages.Dequeue();
                         }
                     }
                 }
                 catch (Exception ex)
                 {
                     _eventLogProvider.WriteLog("Could not write log message: " + ex.ToString(), ErrorLogLevel);
-                    // Entries already dequeued and written are no longer in the queue, so only
-                    // those still waiting are returned for a retry.
+                    // Entries already written are no longer in the queue, so only those still
+                    // waiting, the failed one first, are returned for a retry.
                     unSuccesfull.AddRange(messages);
                 }
             }

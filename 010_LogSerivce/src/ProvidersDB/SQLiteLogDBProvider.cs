@@ -79,7 +79,7 @@ namespace LogSerivce.ProvidersDB
 
                         while (messages.Count != 0)
                         {
-                            var m = messages.Dequeue();
+                            var m = messages.Peek();
                             cmd.Parameters.AddWithValue("$Time", m.EventTime);
                             cmd.Parameters.AddWithValue("$LogLevel", m.LogLevel);
                             // Message is a NOT NULL column, so a null message is stored as an
@@ -116,6 +116,8 @@ namespace LogSerivce.ProvidersDB
                             }
 
                             cmd.ExecuteNonQuery();
+                            // Only a stored entry leaves the queue; a failed one is handed back.
+                            messages.Dequeue();
 
                             // Parameters are added again for each entry, so they are cleared here
                             // to avoid adding the same names twice.
@@ -179,6 +181,7 @@ namespace LogSerivce.ProvidersDB
                 {
                     transaction.Rollback();
                 }
+                conn.Dispose();
             }
             catch (Exception ex)
             {
@@ -204,9 +207,10 @@ namespace LogSerivce.ProvidersDB
         /// Moves a bad database aside by copying it next to itself as name_copiedN, keeping the
         /// original extension, for the first free N from 0, then deleting the original. Example:
         /// C:\logs\app.db goes to C:\logs\app_copied0.db, or to app_copied1.db if that exists. The
-        /// delete is tried up to ten times, one second apart, and each failure also deletes the
-        /// copy. All errors are written to the event log and none is thrown. With the original
-        /// gone, the next save's connection creates a new, empty database file.
+        /// delete is tried up to ten times, one second apart; when all ten fail the copy is deleted
+        /// too and the next save tries again. All errors are written to the event log and none is
+        /// thrown. With the original gone, the next save's connection creates a new, empty
+        /// database file.
         /// </summary>
         private void ReplaceDbFile(SqliteConnectionStringBuilder sqliteConnectionStringBuilder)
         {
@@ -246,23 +250,25 @@ namespace LogSerivce.ProvidersDB
 
                                 _eventLogProvider.WriteLog("Could not delete file " + sqliteConnectionStringBuilder.DataSource + ":" + deleteEx.ToString(), ErrorLogLevel);
                                 
-                                try
+                                if (j == 9)
                                 {
-                                    File.Delete(target);
-                                    _eventLogProvider.WriteLog("Unknown format database: copied file was deleted " + target, WarningLogLevel);
-                                }
-                                catch (Exception diEx)
-                                {
-                                    _eventLogProvider.WriteLog("Could not delete file " + target + ":" + diEx.ToString(), ErrorLogLevel);
+                                    try
+                                    {
+                                        File.Delete(target);
+                                        _eventLogProvider.WriteLog("Unknown format database: copied file was deleted " + target, WarningLogLevel);
+                                    }
+                                    catch (Exception diEx)
+                                    {
+                                        _eventLogProvider.WriteLog("Could not delete file " + target + ":" + diEx.ToString(), ErrorLogLevel);
+                                    }
                                 }
 
                                 Thread.Sleep(1000);
                             }
                         }
 
-                        // continue skips the counter, so the next round retries the same name,
-                        // which is free again once the copy was removed.
-                        if (!done) { continue; }
+                        // One round of ten attempts only: the lock is held meanwhile, and the
+                        // entries handed back bring the next save here again.
                         break;
                     }
                     count++;
@@ -396,16 +402,16 @@ namespace LogSerivce.ProvidersDB
             public string file;
 
             /// <summary>
-            /// Computes whole megabytes with int arithmetic, rounding down; a non-positive product
+            /// Computes whole megabytes with long arithmetic, rounding down; a non-positive product
             /// gives 0. Example: 65536 pages of 4096 bytes is 268435456 bytes, or 256 MB, which is
             /// not above the 256 MB floor, so no rotation.
             /// </summary>
             public int GetSizeInMB()
             {
-                int ret = page_size * page_count;
+                long ret = (long)page_size * page_count;
                 if (ret > 0)
                 {
-                    return ret / 1024 / 1024;
+                    return (int)(ret / 1024 / 1024);
                 }
                 return 0;
             }

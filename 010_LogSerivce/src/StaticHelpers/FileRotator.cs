@@ -28,6 +28,11 @@ namespace LogSerivce.StaticHelpers
                         }
                     }
                 }
+                else
+                {
+                    // Nothing was archived, so the source stays.
+                    return;
+                }
             }
 
             // The delete runs after the using block has closed the read stream, so no handle of

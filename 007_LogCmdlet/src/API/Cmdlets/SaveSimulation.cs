@@ -38,11 +38,18 @@ namespace LogCmdlet.API.Cmdlets
                 throw new Exception("Cannot save simulation file without knowing ConnectorFolder");
             }
             string outputString = string.Empty;
+            bool isHidingFailed = false;
             using (var j = new JSONHidePassword())
             {
                 j.OnError += PasswordHider_OnError;
+                j.OnError += (sender, e) => isHidingFailed = true;
                 j.OnWarning += PasswordHider_OnWarning;
                 outputString = j.HidePassword(RequestString, Newtonsoft.Json.Formatting.Indented, PasswordBehavior);
+            }
+            // On an error HidePassword hands back the request as it came, passwords included
+            if (isHidingFailed)
+            {
+                throw new Exception("Cannot save simulation file if passwords could not be hidden");
             }
 
             var folder = System.IO.Path.Combine(ConnectorFolder, SimulationFolderName);
@@ -77,9 +84,9 @@ namespace LogCmdlet.API.Cmdlets
             {
                 var filename = System.IO.Path.GetFileName(existingFile);
                 var splittedName = filename.Split('-');
-                if (splittedName.Length == 3)
+                if (splittedName.Length >= 3)
                 {
-                    if (int.TryParse(splittedName[1], out int existingIdx))
+                    if (int.TryParse(splittedName[splittedName.Length - 2], out int existingIdx))
                     {
                         if (existingIdx >= idx)
                         {
