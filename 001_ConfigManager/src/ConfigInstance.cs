@@ -463,11 +463,11 @@ namespace ConfigManager
             {
                 // A change is seen when the counts differ, null counting as different from any
                 // count, or when the new list holds an entry missing from the current one,
-                // ignoring case, or the current list holds one missing from the new list. For example,
-                // ["A","b"] replaced by ["a","B"] has equal counts and no missing entry, so nothing is
-                // stored and no event fires, while ["a","a"] replacing ["a","b"] is a change. Order
-                // is likewise ignored. The Except calls only run when the counts match and value is
-                // non-null, which means the current list is non-null too.
+                // ignoring case, or the current list holds one missing from the new list. For
+                // example, ["A","b"] replaced by ["a","B"] has equal counts and no missing entry,
+                // so nothing is stored and no event fires, while ["a","a"] replacing ["a","b"] is a
+                // change. Order is likewise ignored. The Except calls only run when the counts
+                // match and value is non-null, which means the current list is non-null too.
                 if (value?.Count != _secureStringAttributes?.Count
                     || value != null && value.Except(_secureStringAttributes, StringComparer.OrdinalIgnoreCase).Any()
                     || value != null && _secureStringAttributes.Except(value, StringComparer.OrdinalIgnoreCase).Any())
