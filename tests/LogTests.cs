@@ -44,7 +44,7 @@ namespace Tests
         public void LogServiceStoresAnEntryWrittenThroughItsEndpoint()
         {
             var folder = TestHelper.TempFolder();
-            var source = Path.GetDirectoryName(TestHelper.Module("010_LogSerivce", "LogSerivce.dll"));
+            var source = Path.GetDirectoryName(TestHelper.Module("LogSerivce", "LogSerivce.dll"));
             foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
                 var target = Path.Combine(folder, Path.GetRelativePath(source, file));

@@ -38,7 +38,7 @@ switch ($connectorOperation) {
             var folder = TestHelper.TempFolder();
             File.WriteAllText(Path.Combine(folder, "Connector.ps1"), Script);
             var pipe = "req" + Guid.NewGuid().ToString("N");
-            using var runner = part.StartsWith("005")
+            using var runner = part == "ConnectorRequestRunner"
                 ? StartRunner(part, pipe, "0", connectorName, "1", "10", folder, pipe, operation)
                 : StartRunner(part, pipe, "0", connectorName, "1", "10", folder);
 
@@ -54,7 +54,7 @@ switch ($connectorOperation) {
         [Fact]
         public async Task RunnerWithEightArgumentsAnswersWithTheScriptsUsers()
         {
-            var result = await Request("005_ConnectorRequestRunner", "SearchUsers");
+            var result = await Request("ConnectorRequestRunner", "SearchUsers");
 
             Assert.Equal("jdoe", (string)result.SelectToken("UsersResponse[0].login"));
         }
@@ -62,7 +62,7 @@ switch ($connectorOperation) {
         [Fact]
         public async Task RunnerWithSixArgumentsAnswersWithTheScriptsUsers()
         {
-            var result = await Request("006_ConnectorRequestRunner", "SearchUsers");
+            var result = await Request("ConnectorRequestRunner.V1", "SearchUsers");
 
             Assert.Equal("jdoe", (string)result.SelectToken("UsersResponse[0].login"));
         }
@@ -70,8 +70,8 @@ switch ($connectorOperation) {
         [Fact]
         public async Task GroupsAndLoginResultsReachTheReply()
         {
-            var groups = Request("005_ConnectorRequestRunner", "SearchGroups");
-            var login = Request("005_ConnectorRequestRunner", "Login");
+            var groups = Request("ConnectorRequestRunner", "SearchGroups");
+            var login = Request("ConnectorRequestRunner", "Login");
 
             Assert.Equal("admins", (string)(await groups).SelectToken("GroupsResponse[0].name"));
             var password = (await login)["PasswordResponse"];
@@ -87,7 +87,7 @@ switch ($connectorOperation) {
             host.Start(name);
             try
             {
-                var failed = await Request("006_ConnectorRequestRunner", "Fail", connectorName: name);
+                var failed = await Request("ConnectorRequestRunner.V1", "Fail", connectorName: name);
                 Assert.Contains("broken", (string)failed["ErrorMessages"][0]);
                 Assert.Contains("careful", (string)failed["WarningMessages"][0]);
 
@@ -106,7 +106,7 @@ switch ($connectorOperation) {
         {
             var data = "{\"attributes\":[{\"attributes\":[{\"name\":\"password\",\"values\":[{\"value\":\"p1\"}]},{\"name\":\"login\",\"values\":[{\"value\":\"jdoe\"}]}]}]}";
 
-            var result = await Request("005_ConnectorRequestRunner", "Echo", data, "SampleConnector", "password");
+            var result = await Request("ConnectorRequestRunner", "Echo", data, "SampleConnector", "password");
 
             var seen = JObject.Parse((string)result.SelectToken("UsersResponse[0]"));
             var value = (string)seen.SelectToken("attributes[0].attributes[0].values[0].value");
@@ -118,7 +118,7 @@ switch ($connectorOperation) {
         [Fact]
         public void RunnerRefusesAnotherArgumentCount()
         {
-            using var runner = StartRunner("005_ConnectorRequestRunner", "a", "0", "SampleConnector", "1", "10", "/tmp", "r");
+            using var runner = StartRunner("ConnectorRequestRunner", "a", "0", "SampleConnector", "1", "10", "/tmp", "r");
 
             Assert.True(runner.WaitForExit(30000));
             Assert.NotEqual(0, runner.ExitCode);
@@ -139,7 +139,7 @@ switch ($connectorOperation) {
         [Fact]
         public void RunnerExitsWithOneWhenItsTimeoutPasses()
         {
-            using var runner = RunnerTests.StartRunner("006_ConnectorRequestRunner", "never-" + Guid.NewGuid().ToString("N"), "0", "SampleConnector", "0", "10", "/tmp");
+            using var runner = RunnerTests.StartRunner("ConnectorRequestRunner.V1", "never-" + Guid.NewGuid().ToString("N"), "0", "SampleConnector", "0", "10", "/tmp");
 
             Assert.True(runner.WaitForExit(120000));
             Assert.Equal(1, runner.ExitCode);
