@@ -8,8 +8,8 @@ using LogCmdlet;
 using LogCmdlet.API;
 using LogCmdlet.API.Cmdlets;
 using LogCmdlet.API.Enums;
-using LogSerivce;
-using LogSerivce.ProvidersDB;
+using LogService;
+using LogService.ProvidersDB;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using SharedModels.Helpers;
@@ -44,7 +44,7 @@ namespace Tests
         public void LogServiceStoresAnEntryWrittenThroughItsEndpoint()
         {
             var folder = TestHelper.TempFolder();
-            var source = Path.GetDirectoryName(TestHelper.Module("LogSerivce", "LogSerivce.dll"));
+            var source = Path.GetDirectoryName(TestHelper.Module("LogService", "LogService.dll"));
             foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
                 var target = Path.Combine(folder, Path.GetRelativePath(source, file));
@@ -56,7 +56,7 @@ namespace Tests
             File.WriteAllText(Path.Combine(folder, "Connector.config"),
                 $"{{\"ConnectorName\":\"{name}\",\"FlushTimer\":1,\"LogDBType\":\"SQLite\",\"LogDBConnectionString\":\"Data Source={dbPath}\",\"LogSize\":10}}");
 
-            var info = new ProcessStartInfo("dotnet", "LogSerivce.dll") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
+            var info = new ProcessStartInfo("dotnet", "LogService.dll") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true };
             using var service = Process.Start(info);
             Assert.Contains("Press any key", service.StandardOutput.ReadLine());
 

@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using IPCommunicator;
 using IPCommunicator.Models;
-using LogSerivce;
+using LogService;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;

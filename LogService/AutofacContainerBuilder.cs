@@ -4,14 +4,14 @@
  * once, and BuildContainer asks it for a new container.
  */
 using Autofac;
-using LogSerivce.Interfaces;
-using LogSerivce.ProvidersDB;
+using LogService.Interfaces;
+using LogService.ProvidersDB;
 using SharedModels.Helpers;
 using SharedModels.Interfaces;
 using SharedModels.Providers;
 using ConfigManager;
 
-namespace LogSerivce
+namespace LogService
 {
     internal class AutofacContainerBuilder : IContainerBuilder
     {

@@ -3,11 +3,11 @@
  * decides the provider for the life of the factory.
  */
 using ConfigManager;
-using LogSerivce.Interfaces;
+using LogService.Interfaces;
 using SharedModels.Interfaces;
 using System;
 
-namespace LogSerivce.ProvidersDB
+namespace LogService.ProvidersDB
 {
     internal class ProviderDBFactory : IProviderDBFactory
     {

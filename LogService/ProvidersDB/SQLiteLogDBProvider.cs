@@ -5,7 +5,7 @@
  * database is copied aside and deleted, so the next save starts afresh. Anything not inserted is
  * handed back for a retry, and a static lock runs saves in this process one at a time.
  */
-using LogSerivce.Interfaces;
+using LogService.Interfaces;
 using Microsoft.Data.Sqlite;
 using SharedModels.Interfaces;
 using System;
@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
-namespace LogSerivce.ProvidersDB
+namespace LogService.ProvidersDB
 {
     internal class SQLiteLogDBProvider : ILogDBProvider
     {

@@ -1,7 +1,7 @@
 /*
  * Supplies the storage provider that each flush tick writes its batch to.
  */
-namespace LogSerivce.Interfaces
+namespace LogService.Interfaces
 {
     public interface IProviderDBFactory
     {

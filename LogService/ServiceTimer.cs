@@ -2,11 +2,11 @@
  * Wraps a repeating System.Timers.Timer whose Elapsed events, raised on thread-pool threads, are
  * forwarded as Tick. It is built stopped and fires only after Start.
  */
-using LogSerivce.Interfaces;
+using LogService.Interfaces;
 using System;
 using System.Timers;
 
-namespace LogSerivce
+namespace LogService
 {
     internal class ServiceTimer : ITimer
     {

@@ -6,7 +6,7 @@
  * LogMessage, also defined here, is the entry that travels from the pipe to storage.
  */
 using Autofac;
-using LogSerivce.Interfaces;
+using LogService.Interfaces;
 using System.ComponentModel;
 using System.IO;
 using System;
@@ -14,7 +14,7 @@ using System.ServiceProcess;
 using ConfigManager;
 using SharedModels.Providers;
 
-namespace LogSerivce
+namespace LogService
 {
     public class LogService : ServiceBase
     {

@@ -3,7 +3,7 @@
  */
 using System;
 
-namespace LogSerivce.Interfaces
+namespace LogService.Interfaces
 {
     public interface ITimer : IDisposable
     {

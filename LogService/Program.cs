@@ -7,7 +7,7 @@ using SharedModels.Providers;
 using System;
 using System.ServiceProcess;
 
-namespace LogSerivce
+namespace LogService
 {
     static class Program
     {

@@ -3,7 +3,7 @@
  */
 using Autofac;
 
-namespace LogSerivce.Interfaces
+namespace LogService.Interfaces
 {
     public interface IContainerBuilder
     {

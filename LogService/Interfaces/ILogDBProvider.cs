@@ -3,7 +3,7 @@
  */
 using System.Collections.Generic;
 
-namespace LogSerivce.Interfaces
+namespace LogService.Interfaces
 {
     public interface ILogDBProvider
     {

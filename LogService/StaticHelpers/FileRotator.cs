@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.IO;
 
-namespace LogSerivce.StaticHelpers
+namespace LogService.StaticHelpers
 {
     internal static class FileRotator
     {

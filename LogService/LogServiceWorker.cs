@@ -6,7 +6,7 @@ using System;
 using System.Collections.Concurrent;
 using LogServiceCommon;
 
-namespace LogSerivce
+namespace LogService
 {
     internal class LogServiceWorker : ILogServiceProtocol
     {

@@ -4,7 +4,7 @@
 using SharedModels.Interfaces;
 using System;
 
-namespace LogSerivce.Interfaces
+namespace LogService.Interfaces
 {
     public interface ILogService: IDisposable
     {

@@ -3,14 +3,14 @@
  * each batch the file is checked against the size limit. If it is too large, it is compressed away
  * so the batch starts a new file.
  */
-using LogSerivce.Interfaces;
+using LogService.Interfaces;
 using SharedModels.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
-namespace LogSerivce.ProvidersDB
+namespace LogService.ProvidersDB
 {
     internal class JSONFileLogDBProvider : ILogDBProvider
     {

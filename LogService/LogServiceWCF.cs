@@ -4,12 +4,12 @@
  * that queue and puts back whatever the provider could not store.
  */
 using LogServiceCommon;
-using LogSerivce.Interfaces;
+using LogService.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 
-namespace LogSerivce
+namespace LogService
 {
     internal class LogServiceWCF : ILogService
     {
