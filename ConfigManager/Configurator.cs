@@ -6,7 +6,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading;
-using ConfigManager.Entites;
+using ConfigManager.Entities;
 using ConfigManager.Extensions;
 using ConfigManager.Helpers;
 using Newtonsoft.Json;

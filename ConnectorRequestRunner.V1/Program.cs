@@ -124,7 +124,7 @@ namespace ConnectorRequestRunner
         {
             lock (_shutdownLock)
             {
-                if (_terminator?.IsTerimnated ?? false)
+                if (_terminator?.IsTerminated ?? false)
                 {
                     return;
                 }
@@ -165,10 +165,10 @@ namespace ConnectorRequestRunner
             builder?.SetLogManager(logManager);
             var powershellWorker = builder?.Build();
 
-            string workspaePSScriptPath = Path.Combine(ExecutingDirectoryPath, ConnectorFileName);
-            logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), "Invoking PowerShell script: '" + workspaePSScriptPath + "'");
+            string workspacePSScriptPath = Path.Combine(ExecutingDirectoryPath, ConnectorFileName);
+            logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), "Invoking PowerShell script: '" + workspacePSScriptPath + "'");
 
-            var result = powershellWorker?.RunPowershellScript(workspaePSScriptPath, lorneTixRequest);
+            var result = powershellWorker?.RunPowershellScript(workspacePSScriptPath, lorneTixRequest);
             if (result == null)
             {
                 return null;

@@ -17,12 +17,12 @@ namespace ConnectorRequestRunner
             return _terminator;
         }
 
-        public bool IsTerimnated { get; private set; } 
+        public bool IsTerminated { get; private set; } 
 
 
         public void Terminate(int code)
         {
-            IsTerimnated = true;
+            IsTerminated = true;
             Environment.Exit(code);
         }
     }

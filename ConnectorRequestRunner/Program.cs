@@ -164,7 +164,7 @@ namespace ConnectorRequestRunner
             lock (_shutdownLock)
             {
                 // if already terminated quit
-                if (_terminator?.IsTerimnated ?? false)
+                if (_terminator?.IsTerminated ?? false)
                 {
                     return;
                 }
@@ -255,7 +255,7 @@ namespace ConnectorRequestRunner
 
     public class Terminator : ITerminator
     {
-        public bool IsTerimnated { get; private set; }
+        public bool IsTerminated { get; private set; }
 
         private static ITerminator _terminator;
 
@@ -271,7 +271,7 @@ namespace ConnectorRequestRunner
 
         public void Terminate(int code)
         {
-            IsTerimnated = true;
+            IsTerminated = true;
             Environment.Exit(code);
         }
     }

@@ -14,7 +14,7 @@ namespace LogService
     internal class LogServiceWCF : ILogService
     {
         ServiceHost _host;
-        const int BacthCount = 1000;
+        const int BatchCount = 1000;
 
         public void Dispose()
         {
@@ -24,9 +24,9 @@ namespace LogService
 
         public void SaveLogs(ILogDBProvider provider)
         {
-            List<LogMessage> bacth = new List<LogMessage>(BacthCount);
+            List<LogMessage> batch = new List<LogMessage>(BatchCount);
 
-            for (int i = 0; i < BacthCount; i++)
+            for (int i = 0; i < BatchCount; i++)
             {
                 // Stops early when the queue runs dry, so a batch can be smaller than 1000 or
                 // empty; both providers ignore an empty batch.
@@ -37,11 +37,11 @@ namespace LogService
 
                 if (LogServiceWorker.LogMessages.TryDequeue(out var message))
                 {
-                    bacth.Add(message);
+                    batch.Add(message);
                 }
             }
 
-            provider.Save(new Queue<LogMessage>(bacth), out var unsuccessfulMessages);
+            provider.Save(new Queue<LogMessage>(batch), out var unsuccessfulMessages);
 
             // Failed entries go back on the tail of the queue, behind any that arrived during the
             // save, and are retried on a later tick.

@@ -391,7 +391,7 @@ namespace Utilities.ViewModels
             // "localhost" falls through and is returned as is.
             if (value.StartsWith("enc:", StringComparison.OrdinalIgnoreCase))
             {
-                var symmetricCrypt = new CryptCmdlet.API.SymmetricCrypt(new CryptCmdlet.Workers.DPAIPWorker());
+                var symmetricCrypt = new CryptCmdlet.API.SymmetricCrypt(new CryptCmdlet.Workers.DPAPIWorker());
                 // Trim the "enc:" prefix and pass the actual encoded value to the decryption method
                 var encodedValue = value.Substring("enc:".Length);
                 // Any exception thrown here propagates to ExecuteTestConnection, where it is

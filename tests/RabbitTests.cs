@@ -53,7 +53,7 @@ namespace Tests
         [Fact]
         public void ConnectionParamsDecryptClampAndNeedAQueue()
         {
-            var crypt = new SymmetricCrypt(new DPAIPWorker());
+            var crypt = new SymmetricCrypt(new DPAPIWorker());
             var config = new ConfigInstance { ConnectorName = "Conn", RabbitMQHost = "localhost".ToEncryptedString(), RabbitMQPassword = "guest".ToEncryptedString(), RabbitMQUsername = "guest", RabbitMQVhost = "/", RabbitMQPort = 65535 };
 
             var many = new RabbitMQConnectionParams(new ConnectionConfig(config, new RabbitMQQueue { RabbitMQReceiveQueue = "in", RabbitMQResponseQueue = "out", Concurrency = 40 }), crypt);

@@ -1,5 +1,5 @@
 using System;
-using ConfigManager.Entites;
+using ConfigManager.Entities;
 using ConfigManager.Helpers;
 
 namespace ConfigManager.Extensions

@@ -2,7 +2,7 @@ namespace ConnectorRequestRunner.Interfaces
 {
     public interface ITerminator
     {
-        bool IsTerimnated { get; }
+        bool IsTerminated { get; }
 
         void Terminate(int code);
     }

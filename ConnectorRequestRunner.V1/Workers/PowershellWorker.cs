@@ -135,10 +135,10 @@ namespace ConnectorRequestRunner.Workers
                     result.ErrorMessages.AddRange(errors);
                 }
 
-                var warings = GetWarrnings(powerShell.Streams);
-                if (warings.Count > 0)
+                var warnings = GetWarnings(powerShell.Streams);
+                if (warnings.Count > 0)
                 {
-                    result.WarningMessages.AddRange(warings);
+                    result.WarningMessages.AddRange(warnings);
                 }
 
                 _logManager?.WriteDBLog(LogLevel.Info.ToInt32(), $"Exiting RunPowershellScript with '{result.ErrorMessages.Count}' error messages");
@@ -173,7 +173,7 @@ namespace ConnectorRequestRunner.Workers
         /// </summary>
         /// <param name="dataStreams"></param>
         /// <returns></returns>
-        private List<string> GetWarrnings(PSDataStreams dataStreams)
+        private List<string> GetWarnings(PSDataStreams dataStreams)
         {
             var result = new List<string>();
             if (dataStreams.Warning.Count > 0)

@@ -3,6 +3,6 @@ namespace ConnectorRequestRunner.Interfaces
     public interface ITerminator
     {
         void Terminate(int code);
-        bool IsTerimnated { get; }
+        bool IsTerminated { get; }
     }
 }

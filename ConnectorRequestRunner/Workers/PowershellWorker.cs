@@ -90,7 +90,7 @@ namespace ConnectorRequestRunner.Workers
                 requestType: requestType);
 
             // extract secure strings from secure string attributes
-            jsonParam = _secureStringTransformer.SerializeSecureStingJsonParams(jsonParam, secureStringAttributeNames);
+            jsonParam = _secureStringTransformer.SerializeSecureStringJsonParams(jsonParam, secureStringAttributeNames);
 
             _logManager?.LogDataOrNonDebugBroadcast(
                 LogLevel.Information,
@@ -250,7 +250,7 @@ namespace ConnectorRequestRunner.Workers
                 powerShellExecutionResult.ErrorMessages.AddRange(errorMessage);
             }
 
-            var warningMessages = GetWarrnings(powerShell.Streams);
+            var warningMessages = GetWarnings(powerShell.Streams);
             if (warningMessages.Count > 0)
             {
                 powerShellExecutionResult.WarningMessages.AddRange(warningMessages);
@@ -299,7 +299,7 @@ namespace ConnectorRequestRunner.Workers
             }
         }
 
-        private List<string> GetWarrnings(PSDataStreams dataStreams)
+        private List<string> GetWarnings(PSDataStreams dataStreams)
         {
             var warningMessages = new List<string>();
 

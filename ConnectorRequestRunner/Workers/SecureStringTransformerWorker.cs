@@ -28,13 +28,13 @@ namespace ConnectorRequestRunner.Workers
             _logManager = logManager;
         }
 
-        public string SerializeSecureStingJsonParams(
+        public string SerializeSecureStringJsonParams(
             string json,
             IEnumerable<string> parameterSet)
         {
             _logManager?.LogDataOrNonDebugBroadcast(
                 Enums.LogLevel.DEBUG,
-                "Called 'SerializeSecureStingJsonParams'",
+                "Called 'SerializeSecureStringJsonParams'",
                 GetFullMethodName());
 
             // ---

@@ -38,7 +38,7 @@ namespace CryptCmdlet.CmdletInterface
 
             var stringToDecryptCleared = stringToDecrypt.TrimStart().Substring("enc:".Length);
 
-            var crypt = new SymmetricCrypt(new DPAIPWorker());
+            var crypt = new SymmetricCrypt(new DPAPIWorker());
 
             var decrypted = crypt.DecryptFromString(stringToDecryptCleared, null, salt);
             return decrypted;

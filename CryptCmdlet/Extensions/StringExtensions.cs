@@ -6,7 +6,7 @@ namespace CryptCmdlet.Extensions
 {
     public static class StringExtensions
     {
-        static readonly SymmetricCrypt _symmetricCrypt = new SymmetricCrypt(new DPAIPWorker());
+        static readonly SymmetricCrypt _symmetricCrypt = new SymmetricCrypt(new DPAPIWorker());
 
         public static bool IsEncryptedString(this string text) => text?.StartsWith("enc:", StringComparison.OrdinalIgnoreCase) ?? false;
 

@@ -115,7 +115,7 @@ namespace LogCmdlet.API
                         }
                         else if (_passwordBehavior == PasswordBehavior.Encrypt)
                         {
-                            val = GetEncyptedString(currentToken.Value.ToString());
+                            val = GetEncryptedString(currentToken.Value.ToString());
                         }
                         else throw new Exception("Unknown hiding password behavior at IterateThroughToken #1");
                     }
@@ -150,7 +150,7 @@ namespace LogCmdlet.API
                                 }
                                 else if (_passwordBehavior == PasswordBehavior.Encrypt)
                                 {
-                                    val = GetEncyptedString(valueToken.ToString());
+                                    val = GetEncryptedString(valueToken.ToString());
                                 }
                                 else throw new Exception("Unknown hiding password behavior at IterateThroughToken #2");
                             }
@@ -201,7 +201,7 @@ namespace LogCmdlet.API
             return false;
         }
 
-        private string GetEncyptedString(string str)
+        private string GetEncryptedString(string str)
         {
             if (str.IsEncryptedString())
             {

@@ -7,6 +7,6 @@ namespace LogService.Interfaces
 {
     public interface ILogDBProvider
     {
-        void Save(Queue<LogMessage> messages, out IEnumerable<LogMessage> unsuccessMessagess);
+        void Save(Queue<LogMessage> messages, out IEnumerable<LogMessage> unsuccessfulMessages);
     }
 }

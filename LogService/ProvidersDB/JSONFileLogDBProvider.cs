@@ -31,10 +31,10 @@ namespace LogService.ProvidersDB
             _logSize = logSize;
         }
 
-        public void Save(Queue<LogMessage> messages, out IEnumerable<LogMessage> unsuccessMessagess)
+        public void Save(Queue<LogMessage> messages, out IEnumerable<LogMessage> unsuccessfulMessages)
         {
-            var unSuccesfull = new List<LogMessage>();
-            unsuccessMessagess = unSuccesfull;
+            var unsuccessful = new List<LogMessage>();
+            unsuccessfulMessages = unsuccessful;
 
             // Nothing to write, and the failure list stays empty.
             if (messages == null || messages.Count == 0) { return; }
@@ -55,12 +55,12 @@ namespace LogService.ProvidersDB
                     {
                         while (messages.Count > 0)
                         {
-                            var d = messages.Peek();
+                            var message = messages.Peek();
                             // Each entry is serialized with all its public properties, one line
                             // per entry, and leaves the queue once its line is on disk.
-                            var jmess = Newtonsoft.Json.JsonConvert.SerializeObject(d);
+                            var json = Newtonsoft.Json.JsonConvert.SerializeObject(message);
 
-                            sw.WriteLine(jmess);
+                            sw.WriteLine(json);
                             messages.Dequeue();
                         }
                     }
@@ -70,7 +70,7 @@ namespace LogService.ProvidersDB
                     _eventLogProvider.WriteLog("Could not write log message: " + ex.ToString(), ErrorLogLevel);
                     // Entries already written are no longer in the queue, so only those still
                     // waiting, the failed one first, are returned for a retry.
-                    unSuccesfull.AddRange(messages);
+                    unsuccessful.AddRange(messages);
                 }
             }
 

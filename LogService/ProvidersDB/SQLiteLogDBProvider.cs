@@ -37,10 +37,10 @@ namespace LogService.ProvidersDB
             _logSize = logSize;
         }
 
-        public void Save(Queue<LogMessage> messages, out IEnumerable<LogMessage> unsuccessMessagess)
+        public void Save(Queue<LogMessage> messages, out IEnumerable<LogMessage> unsuccessfulMessages)
         {
-            var unSuccesfull = new List<LogMessage>();
-            unsuccessMessagess = unSuccesfull;
+            var unsuccessful = new List<LogMessage>();
+            unsuccessfulMessages = unsuccessful;
 
             // Nothing to store, and the failure list stays empty.
             if (messages == null || messages.Count == 0) { return;}
@@ -151,12 +151,12 @@ namespace LogService.ProvidersDB
                     
                     // The remaining entries are returned and retried on a later tick, against the
                     // replaced file if it was moved aside.
-                    unSuccesfull.AddRange(messages);
+                    unsuccessful.AddRange(messages);
                 }
                 catch (Exception ex)
                 {
                     _eventLogProvider.WriteLog("Could not write log message: " + ex.ToString(), ErrorLogLevel);
-                    unSuccesfull.AddRange(messages);
+                    unsuccessful.AddRange(messages);
                 }
             }
         }        

@@ -39,7 +39,7 @@ namespace RabbitMQOperator.API
 
             using (ILogManager logManager = new LogCmdlet.API.CmdLetLogManager("Send-ToLorneTix cmdlet"))
             {
-                var connectionParamsBuilder = new RabbitMQConnectionParamsBuilder(new SymmetricCrypt(new DPAIPWorker()), logManager);
+                var connectionParamsBuilder = new RabbitMQConnectionParamsBuilder(new SymmetricCrypt(new DPAPIWorker()), logManager);
                 connectionParamsBuilder.SetQueueConnectionsConfig(config.RabbitMQQueues.Select(queue => new ConnectionConfig(config, queue)));
                 var connectionParams = connectionParamsBuilder.Build().First();
 

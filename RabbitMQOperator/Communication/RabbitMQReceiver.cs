@@ -16,7 +16,7 @@ namespace RabbitMQOperator.Communication
 {
     public class ReceiveMessageArgs : EventArgs
     {
-        private IAknowledgment _iAck;
+        private IAcknowledgment _iAck;
         private object _iAckParam;
 
         public ReceiveMessageArgs(string message, string operation)
@@ -30,13 +30,13 @@ namespace RabbitMQOperator.Communication
             ReplyToUrl = replyTo;
         }
 
-        public ReceiveMessageArgs(string message, string operation, string replyTo, IAknowledgment iAck, object iAckParam) : this(message, operation, replyTo)
+        public ReceiveMessageArgs(string message, string operation, string replyTo, IAcknowledgment iAck, object iAckParam) : this(message, operation, replyTo)
         {
             _iAck = iAck;
             _iAckParam = iAckParam;
         }
 
-        public ReceiveMessageArgs(string message, string operation, IAknowledgment iAck, object iAckParam) : this(message, operation)
+        public ReceiveMessageArgs(string message, string operation, IAcknowledgment iAck, object iAckParam) : this(message, operation)
         {
             _iAck = iAck;
             _iAckParam = iAckParam;
@@ -63,7 +63,7 @@ namespace RabbitMQOperator.Communication
         }
     }
 
-    internal class RabbitMQReceiver : IReceiver<ReceiveMessageArgs>, IAsyncDisposable, IAknowledgment
+    internal class RabbitMQReceiver : IReceiver<ReceiveMessageArgs>, IAsyncDisposable, IAcknowledgment
     {
         public event EventHandler<ReceiveMessageArgs> OnRequestReceived;
 

@@ -32,7 +32,7 @@ namespace RabbitMQOperator.Workers
 		{
 			IEnumerable<PowershellDataResponse> listResponse;
 			int batchSize = (int)_batchSize;
-			ResponseBuilder2 responseBuilder = new ResponseBuilder2(_logManager);
+			DataResponseBuilder responseBuilder = new DataResponseBuilder(_logManager);
 
 			if (executionResultData != null && executionResultData.UsersResponse?.Count > batchSize)
 			{
@@ -59,7 +59,7 @@ namespace RabbitMQOperator.Workers
 
 		public string BuildSingleResponse(PowerShellExecutionResult executionResultData, RequestParams requestParams)
 		{
-			ResponseBuilder2 responseBuilder = new ResponseBuilder2(_logManager);
+			DataResponseBuilder responseBuilder = new DataResponseBuilder(_logManager);
 			ResponseDirector responseDirector = new ResponseDirector(executionResultData, requestParams);
 			responseDirector.CreateResponse(responseBuilder);
 			return JsonConvert.SerializeObject(responseBuilder.GetResult(), Formatting.None);
@@ -69,9 +69,9 @@ namespace RabbitMQOperator.Workers
 		{
 			private int _batchSize;
 			private RequestParams _requestParams;
-			private ResponseBuilder2 _responseBuilder;
+			private DataResponseBuilder _responseBuilder;
 
-			public ResponseSplitter(RequestParams requestParams, int batchSize, ResponseBuilder2 responseBuilder)
+			public ResponseSplitter(RequestParams requestParams, int batchSize, DataResponseBuilder responseBuilder)
 			{
 				_batchSize = batchSize;
 				_requestParams = requestParams;
@@ -120,7 +120,7 @@ namespace RabbitMQOperator.Workers
 		{
 			private PowerShellExecutionResult _powerShellExecutionResult;
 
-			public UserResponseSplitter(PowerShellExecutionResult powerShellExecutionResult, RequestParams requestParams, int batchSize, ResponseBuilder2 responseBuilder)
+			public UserResponseSplitter(PowerShellExecutionResult powerShellExecutionResult, RequestParams requestParams, int batchSize, DataResponseBuilder responseBuilder)
 				:base(requestParams, batchSize, responseBuilder)
 			{
 				_powerShellExecutionResult = powerShellExecutionResult;
@@ -140,7 +140,7 @@ namespace RabbitMQOperator.Workers
 		{
 			private PowerShellExecutionResult _powerShellExecutionResult;
 
-			public GroupResponseSplitter(PowerShellExecutionResult powerShellExecutionResult, RequestParams requestParams, int batchSize, ResponseBuilder2 responseBuilder)
+			public GroupResponseSplitter(PowerShellExecutionResult powerShellExecutionResult, RequestParams requestParams, int batchSize, DataResponseBuilder responseBuilder)
 				: base(requestParams, batchSize, responseBuilder)
 			{
 				_powerShellExecutionResult = powerShellExecutionResult;
@@ -196,9 +196,9 @@ namespace RabbitMQOperator.Workers
 				return messageSb.ToString();
 			}
 
-			public void CreateResponse(ResponseBuilder2 responseBuilder)
+			public void CreateResponse(DataResponseBuilder responseBuilder)
 			{
-				responseBuilder.CreateReponse(_requestParams);
+				responseBuilder.CreateResponse(_requestParams);
 
 				if (!IsResponseSuccessful(_executionResultData))
 				{
@@ -217,11 +217,11 @@ namespace RabbitMQOperator.Workers
 				}
 			}
 		}
-		private class ResponseBuilder2
+		private class DataResponseBuilder
 		{
 			private ILogManager _logManager;
 			private PowershellDataResponse _powershellDataResponse;
-			public ResponseBuilder2(ILogManager logManager)
+			public DataResponseBuilder(ILogManager logManager)
 			{
 				_logManager = logManager;
 			}
@@ -257,7 +257,7 @@ namespace RabbitMQOperator.Workers
 				_powershellDataResponse.success = false;
 				_powershellDataResponse.failure = true;
 			}
-			public void CreateReponse(RequestParams requestParams)
+			public void CreateResponse(RequestParams requestParams)
 			{
 				_powershellDataResponse = new PowershellDataResponse();
 				_powershellDataResponse.identity = requestParams.IdentityValue;

@@ -16,7 +16,7 @@ namespace SharedModels.LorneTixEntities
 	    public string errorText { get; set; }
 
 
-        public PowershellFeildAttribute fieldMappings { get; set; }
+        public PowershellFieldAttribute fieldMappings { get; set; }
 
         public string stacktraceText { get; set; }
 

@@ -4,6 +4,6 @@ namespace ConnectorRequestRunner.Workers.Interfaces
 {
     public interface ISecureStringTransformer
     {
-        string SerializeSecureStingJsonParams(string json, IEnumerable<string> parameterSet);
+        string SerializeSecureStringJsonParams(string json, IEnumerable<string> parameterSet);
     }
 }

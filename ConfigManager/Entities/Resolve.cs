@@ -1,6 +1,6 @@
 using System;
 
-namespace ConfigManager.Entites
+namespace ConfigManager.Entities
 {
     public class Resolve<T> : IDisposable
     {

@@ -1,6 +1,6 @@
 namespace SharedModels.LorneTixEntities
 {
-    public class PowershellFeildAttribute
+    public class PowershellFieldAttribute
     {
         public string additionalProperties { get; set; }
     }

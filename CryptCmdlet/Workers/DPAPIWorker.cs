@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 
 namespace CryptCmdlet.Workers
 {
-    public class DPAIPWorker : ICryptoWorker
+    public class DPAPIWorker : ICryptoWorker
     {
         // Add your own entropy, optional salt
         private readonly byte[] defaultSalt = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };

@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 
 namespace RabbitMQOperator.Interfaces
 {
-    public interface IAknowledgment
+    public interface IAcknowledgment
     {
         Task AckAsync(object param);
         Task NAckAsync(object param);

@@ -1,6 +1,6 @@
 using System;
 
-namespace ConfigManager.Entites
+namespace ConfigManager.Entities
 {
     internal class Subscriber : IDisposable
     {
