@@ -87,21 +87,21 @@ namespace ConnectorRequestRunner
                 if(timeout < 1)
                 {
                     ConnectorTimeout = TimeSpan.FromMinutes(1);
-                    _logManager.WriteDBLog(LogLevel.Warn.ToInt32(), $"Connector timeout was set too low by service - '{timeout} min.' Using 1 minute instead.");
+                    _logManager.WriteDBLog(LogLevel.Warning.ToInt32(), $"Connector timeout was set too low by service - '{timeout} min.' Using 1 minute instead.");
                 }
                 else
                 {
                     ConnectorTimeout = TimeSpan.FromMinutes(timeout);
-                    _logManager.WriteDBLog(LogLevel.Trace.ToInt32(), $"Connector timeout that was set by connector service = '{timeout} min.'");
+                    _logManager.WriteDBLog(LogLevel.Debug.ToInt32(), $"Connector timeout that was set by connector service = '{timeout} min.'");
                 }
             }
             else
             {
                 ConnectorTimeout = DefaultConnectorTimeout;
-                _logManager.WriteDBLog(LogLevel.Warn.ToInt32(), $"Could not parse connector timeout from service crquest. Will use degault = '{ConnectorTimeout}'");
+                _logManager.WriteDBLog(LogLevel.Warning.ToInt32(), $"Could not parse connector timeout from service crquest. Will use degault = '{ConnectorTimeout}'");
             }
 
-            _logManager.WriteDBLog(LogLevel.Trace.ToInt32(), $"Connector runner started with arguments: requestID = {requestID}, logLevel = {logLevel}, connectorName = {connectorName}, connectorTimeout = '{ConnectorTimeout}'");
+            _logManager.WriteDBLog(LogLevel.Debug.ToInt32(), $"Connector runner started with arguments: requestID = {requestID}, logLevel = {logLevel}, connectorName = {connectorName}, connectorTimeout = '{ConnectorTimeout}'");
 
             var timerBuilder = _container.Resolve<ITimerBuilder>();
             timerBuilder.SetTimeOut(ConnectorTimeout.TotalMilliseconds);
@@ -110,7 +110,7 @@ namespace ConnectorRequestRunner
             _timer.Tick += TimeoutTimer_Tick;
             _timer.Start();
 
-            _logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), $"Starting server to listen to request; Max execution time - '{ConnectorTimeout.TotalSeconds}' seconds");
+            _logManager?.WriteDBLog(LogLevel.Debug.ToInt32(), $"Starting server to listen to request; Max execution time - '{ConnectorTimeout.TotalSeconds}' seconds");
             var pipesServer = _container?.Resolve<IPipesServer>();
             if (pipesServer != null)
             {
@@ -138,7 +138,7 @@ namespace ConnectorRequestRunner
                 _timer?.Dispose();
                 _timer = null;
 
-                _logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), $"Exiting reuest runner app with code '{exitCode}'");
+                _logManager?.WriteDBLog(LogLevel.Debug.ToInt32(), $"Exiting reuest runner app with code '{exitCode}'");
                 _logManager?.Dispose();
                 // Call last, disposes context (DB log processor)
                 _logManager = null;
@@ -152,21 +152,21 @@ namespace ConnectorRequestRunner
 
         private static void TimeoutTimer_Tick(object sender, EventArgs e)
         {
-            _logManager.WriteDBLog(LogLevel.Warn.ToInt32(), "Connector runner execution is stopping due timeout");
+            _logManager.WriteDBLog(LogLevel.Warning.ToInt32(), "Connector runner execution is stopping due timeout");
             ShutdownApp(1);
         }
 
         public static string RequestHandler(MessageInfo lorneTixRequest)
         {
             var logManager = _logManager;
-            logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), "Request runner received request");
+            logManager?.WriteDBLog(LogLevel.Debug.ToInt32(), "Request runner received request");
 
             var builder = _container?.Resolve<IPowershellWorkerBuilder>();
             builder?.SetLogManager(logManager);
             var powershellWorker = builder?.Build();
 
             string workspacePSScriptPath = Path.Combine(ExecutingDirectoryPath, ConnectorFileName);
-            logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), "Invoking PowerShell script: '" + workspacePSScriptPath + "'");
+            logManager?.WriteDBLog(LogLevel.Debug.ToInt32(), "Invoking PowerShell script: '" + workspacePSScriptPath + "'");
 
             var result = powershellWorker?.RunPowershellScript(workspacePSScriptPath, lorneTixRequest);
             if (result == null)

@@ -105,7 +105,7 @@ namespace ConnectorRequestRunner
                 {
                     ConnectorTimeout = TimeSpan.FromMinutes(connectorTimeout);
                     _logManager?.LogDataOrNonDebugBroadcast(
-                        LogLevel.Information,
+                        LogLevel.Info,
                         $"Connector timeout that was set by connector service = '{connectorTimeout} min.'",
                         ReflectionHelper.GetFullMethodName(),
                         requestId: _requestID,
@@ -125,7 +125,7 @@ namespace ConnectorRequestRunner
             }
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                LogLevel.Information,
+                LogLevel.Info,
                 $"Connector runner started with arguments: requestID = {args[6]}, logLevel = {logLevel}, connectorName = {connectorName}, connectorTimeout = '{ConnectorTimeout}'," +
                 $" requestType = '{_requestType}'",
                 ReflectionHelper.GetFullMethodName(),
@@ -141,7 +141,7 @@ namespace ConnectorRequestRunner
             _timer.Start();
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                LogLevel.Information,
+                LogLevel.Info,
                 $"Starting server to listen to request; Max execution time - '{ConnectorTimeout.TotalSeconds}' seconds",
                 ReflectionHelper.GetFullMethodName(),
                 requestId: _requestID,
@@ -183,7 +183,7 @@ namespace ConnectorRequestRunner
                 _timer = null;
 
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    LogLevel.Information,
+                    LogLevel.Info,
                     $"Exiting reuest runner app with code '{exitCode}'",
                     ReflectionHelper.GetFullMethodName(),
                     requestId: _requestID,
@@ -221,7 +221,7 @@ namespace ConnectorRequestRunner
             ILogManager log = _logManager;
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                LogLevel.Information,
+                LogLevel.Info,
                 "Request runner received request",
                 ReflectionHelper.GetFullMethodName(),
                 requestId: _requestID,
@@ -241,7 +241,7 @@ namespace ConnectorRequestRunner
             string filePath = Path.Combine(ExecutingDirectoryPath, ConnectorFileName);
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                LogLevel.Information,
+                LogLevel.Info,
                 $"Invoking PowerShell script: '{filePath}'",
                 ReflectionHelper.GetFullMethodName(),
                 requestId: _requestID,

@@ -56,7 +56,7 @@ namespace ConnectorRequestRunner.Workers
             try
             {
                 var ipHeader = JsonConvert.DeserializeObject<IPHeaderParams>(lorneTixRequest.Header);
-                _logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), "ConnectorRequestRunner received headers params: '" + ipHeader + "'");
+                _logManager?.WriteDBLog(LogLevel.Debug.ToInt32(), "ConnectorRequestRunner received headers params: '" + ipHeader + "'");
 
                 var script = new StringBuilder();
                 script.AppendLine("Param([System.String]$requestString, [System.String]$connectorOperation, [System.String]$requestID, [System.Int32]$minLogLevel, [System.String]$connectorName, [System.Boolean]$saveSimulation, [System.Int32]$batchSize, [System.String]$requestParams)");
@@ -75,7 +75,7 @@ namespace ConnectorRequestRunner.Workers
                 var result = new PowerShellExecutionResult();
                 try
                 {
-                    _logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), "Invoking PowerShell execution");
+                    _logManager?.WriteDBLog(LogLevel.Debug.ToInt32(), "Invoking PowerShell execution");
                     var output = powerShell.Invoke();
 
                     if (output != null)
@@ -91,18 +91,18 @@ namespace ConnectorRequestRunner.Workers
                             try
                             {
                                 var jObject = JObject.Parse(rowStr);
-                                _logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), "This is valid json object");
+                                _logManager?.WriteDBLog(LogLevel.Debug.ToInt32(), "This is valid json object");
 
                                 if (jObject.TryGetValue("userList", out var usersSourceResponse))
                                 {
-                                    _logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), "Successfully parsed USER Search response.");
+                                    _logManager?.WriteDBLog(LogLevel.Debug.ToInt32(), "Successfully parsed USER Search response.");
                                     result.UsersResponse = usersSourceResponse as JArray;
                                     break;
                                 }
 
                                 if (jObject.TryGetValue("groupList", out var groupsSourceResponse))
                                 {
-                                    _logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), "Successfully parsed GROUP Search response.");
+                                    _logManager?.WriteDBLog(LogLevel.Debug.ToInt32(), "Successfully parsed GROUP Search response.");
                                     result.GroupsResponse = groupsSourceResponse as JArray;
                                     break;
                                 }
@@ -111,14 +111,14 @@ namespace ConnectorRequestRunner.Workers
                                 {
                                     var responseValue = passwordResponse.ToString();
                                     result.PasswordResponse = passwordResponse.ToObject<PowershellPasswordValidationResponse>();
-                                    _logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), "Successfully parsed Login response.");
+                                    _logManager?.WriteDBLog(LogLevel.Debug.ToInt32(), "Successfully parsed Login response.");
                                     result.ResponseValue = responseValue;
                                     break;
                                 }
                             }
                             catch
                             {
-                                _logManager?.WriteDBLog(LogLevel.Trace.ToInt32(), "Cannot parse '" + rowStr + "' to JObject (not Search or Login response)");
+                                _logManager?.WriteDBLog(LogLevel.Debug.ToInt32(), "Cannot parse '" + rowStr + "' to JObject (not Search or Login response)");
                             }
                         }
                     }
@@ -145,7 +145,7 @@ namespace ConnectorRequestRunner.Workers
                 LogMessages(result.ErrorMessages, LogLevel.Error, ipHeader.RequestID);
 
                 _logManager?.WriteDBLog(LogLevel.Info.ToInt32(), $"Exiting RunPowershellScript with '{result.WarningMessages.Count}' warning messages");
-                LogMessages(result.WarningMessages, LogLevel.Warn, ipHeader.RequestID);
+                LogMessages(result.WarningMessages, LogLevel.Warning, ipHeader.RequestID);
 
                 return result;
             }

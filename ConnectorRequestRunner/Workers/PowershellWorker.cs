@@ -64,7 +64,7 @@ namespace ConnectorRequestRunner.Workers
             string requestId = headers.RequestID;
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                LogLevel.Information,
+                LogLevel.Info,
                 $"ConnectorRequestRunner received headers params: '{headers}'",
                 ReflectionHelper.GetFullMethodName(),
                 requestId: requestId,
@@ -76,14 +76,14 @@ namespace ConnectorRequestRunner.Workers
             var secureStringAttributeNames = headers.SecureStringAttributes;
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                LogLevel.Information,
+                LogLevel.Info,
                 $"Attributes to use as secure string are: '{string.Join(", ", secureStringAttributeNames ?? new List<string>())}'.",
                 ReflectionHelper.GetFullMethodName(),
                 requestId: requestId,
                 requestType: requestType);
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                LogLevel.Information,
+                LogLevel.Info,
                 "Going to go do encrypted string transformations to secure string that is needed for PowerShell.",
                 ReflectionHelper.GetFullMethodName(),
                 requestId: requestId,
@@ -93,7 +93,7 @@ namespace ConnectorRequestRunner.Workers
             jsonParam = _secureStringTransformer.SerializeSecureStringJsonParams(jsonParam, secureStringAttributeNames);
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                LogLevel.Information,
+                LogLevel.Info,
                 "Secure string transformation is done.",
                 ReflectionHelper.GetFullMethodName(),
                 requestId: requestId,
@@ -124,7 +124,7 @@ namespace ConnectorRequestRunner.Workers
             try
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    LogLevel.Information,
+                    LogLevel.Info,
                     $"Invoking PowerShell execution",
                     ReflectionHelper.GetFullMethodName(),
                     requestId: requestId,
@@ -149,7 +149,7 @@ namespace ConnectorRequestRunner.Workers
                                 JObject jsonResult = JObject.Parse(responseData);
 
                                 _logManager?.LogDataOrNonDebugBroadcast(
-                                    LogLevel.Information,
+                                    LogLevel.Info,
                                     $"This is valid json object",
                                     ReflectionHelper.GetFullMethodName(),
                                     requestId: requestId,
@@ -164,7 +164,7 @@ namespace ConnectorRequestRunner.Workers
                                 if (jsonResult.TryGetValue("userList", out JToken users))
                                 {
                                     _logManager?.LogDataOrNonDebugBroadcast(
-                                        LogLevel.Information,
+                                        LogLevel.Info,
                                         $"Successfully parsed USER Search response.",
                                         ReflectionHelper.GetFullMethodName(),
                                         requestId: requestId,
@@ -178,7 +178,7 @@ namespace ConnectorRequestRunner.Workers
                                 if (jsonResult.TryGetValue("groupList", out JToken groups))
                                 {
                                     _logManager?.LogDataOrNonDebugBroadcast(
-                                        LogLevel.Information,
+                                        LogLevel.Info,
                                         $"Successfully parsed GROUP Search response.",
                                         ReflectionHelper.GetFullMethodName(),
                                         requestId: requestId,
@@ -204,7 +204,7 @@ namespace ConnectorRequestRunner.Workers
                                     }
 
                                     _logManager?.LogDataOrNonDebugBroadcast(
-                                        LogLevel.Information,
+                                        LogLevel.Info,
                                         $"Successfully parsed Login response.",
                                         ReflectionHelper.GetFullMethodName(),
                                         requestId: requestId,
@@ -222,7 +222,7 @@ namespace ConnectorRequestRunner.Workers
                                 // nothing bad because this will be accepted as SearchGroup response
 
                                 _logManager?.LogDataOrNonDebugBroadcast(
-                                    LogLevel.Information,
+                                    LogLevel.Info,
                                     $"Cannot parse '{responseData}' to JObject (not Search or Login response)",
                                     ReflectionHelper.GetFullMethodName(),
                                     requestId: requestId,
@@ -257,7 +257,7 @@ namespace ConnectorRequestRunner.Workers
             }
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                LogLevel.Information,
+                LogLevel.Info,
                 $"Exiting RunPowershellScript with '{powerShellExecutionResult.ErrorMessages.Count}' error messages",
                 ReflectionHelper.GetFullMethodName(),
                 requestId: requestId,
@@ -266,7 +266,7 @@ namespace ConnectorRequestRunner.Workers
             LogMessages(powerShellExecutionResult.ErrorMessages, LogLevel.Critical, headers.RequestID, requestType, headers.IsStatusLogEnabled);
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                LogLevel.Information,
+                LogLevel.Info,
                 $"Exiting RunPowershellScript with '{powerShellExecutionResult.WarningMessages.Count}' warning messages",
                 ReflectionHelper.GetFullMethodName(),
                 requestId: requestId,

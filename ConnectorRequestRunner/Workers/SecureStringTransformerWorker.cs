@@ -33,7 +33,7 @@ namespace ConnectorRequestRunner.Workers
             IEnumerable<string> parameterSet)
         {
             _logManager?.LogDataOrNonDebugBroadcast(
-                Enums.LogLevel.DEBUG,
+                Enums.LogLevel.Debug,
                 "Called 'SerializeSecureStringJsonParams'",
                 GetFullMethodName());
 
@@ -43,7 +43,7 @@ namespace ConnectorRequestRunner.Workers
             if (string.IsNullOrWhiteSpace(json))
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.WARNING,
+                    Enums.LogLevel.Warning,
                     "Returning unchanged string because input json parameter is null or empty",
                     GetFullMethodName());
 
@@ -57,7 +57,7 @@ namespace ConnectorRequestRunner.Workers
                 !parameterSet.Any())
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.DEBUG,
+                    Enums.LogLevel.Debug,
                     "Returning unchanged string because parameterSet is empty. This is normal situation.",
                     GetFullMethodName());
 
@@ -65,7 +65,7 @@ namespace ConnectorRequestRunner.Workers
             }
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                Enums.LogLevel.DEBUG,
+                Enums.LogLevel.Debug,
                 $"parameterSet to secure contains '{parameterSet.Count()}' elements.",
                 GetFullMethodName());
 
@@ -77,7 +77,7 @@ namespace ConnectorRequestRunner.Workers
                 JObject requestObject = JObject.Parse(json);
 
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.DEBUG,
+                    Enums.LogLevel.Debug,
                     "Successfully parsed request as JSON object",
                     GetFullMethodName());
 
@@ -88,7 +88,7 @@ namespace ConnectorRequestRunner.Workers
                     parameterSet, StringComparer.OrdinalIgnoreCase);
 
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.DEBUG,
+                    Enums.LogLevel.Debug,
                     "Starting processing secure parameters",
                     GetFullMethodName());
 
@@ -99,7 +99,7 @@ namespace ConnectorRequestRunner.Workers
                         string param = parameter.Trim();
 
                         _logManager?.LogDataOrNonDebugBroadcast(
-                            Enums.LogLevel.DEBUG,
+                            Enums.LogLevel.Debug,
                             $"Processing '{param}'",
                             GetFullMethodName());
 
@@ -135,14 +135,14 @@ namespace ConnectorRequestRunner.Workers
                         }
 
                         _logManager?.LogDataOrNonDebugBroadcast(
-                            Enums.LogLevel.DEBUG,
+                            Enums.LogLevel.Debug,
                             $"Finished processing '{param}'",
                             GetFullMethodName());
                     }
                 }
 
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.DEBUG,
+                    Enums.LogLevel.Debug,
                     "All secure parameters processed, exiting.",
                     GetFullMethodName());
 
@@ -154,7 +154,7 @@ namespace ConnectorRequestRunner.Workers
                 // If exception occured during converting the parameters into SecureSting then return unchanged string to 'SecuringWorker'.
                 // ---
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.ERROR,
+                    Enums.LogLevel.Error,
                     $"JSON parsing for converting parameters to SecureString failed due to '{ex}'. Will return unchanged string.",
                     GetFullMethodName());
 
@@ -169,7 +169,7 @@ namespace ConnectorRequestRunner.Workers
             if (jsonObject == null)
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.ERROR,
+                    Enums.LogLevel.Error,
                     $"jsonObject is null. Skipping.",
                     GetFullMethodName());
 
@@ -179,7 +179,7 @@ namespace ConnectorRequestRunner.Workers
             if (string.IsNullOrWhiteSpace(parameter))
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.WARNING,
+                    Enums.LogLevel.Warning,
                     $"parameter is null or empty. Skipping.",
                     GetFullMethodName());
 
@@ -189,7 +189,7 @@ namespace ConnectorRequestRunner.Workers
             if (!parameter.StartsWith(LoginModuleConnectionParameterPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.WARNING,
+                    Enums.LogLevel.Warning,
                     $"Invalid parameter format: '{parameter}'. Expected to start with '{LoginModuleConnectionParameterPrefix}'. Skipping.",
                     GetFullMethodName());
                 return;
@@ -199,7 +199,7 @@ namespace ConnectorRequestRunner.Workers
             if (parameter.Length <= LoginModuleConnectionParameterPrefix.Length)
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.ERROR,
+                    Enums.LogLevel.Error,
                     $"Parameter '{parameter}' has no attribute name after prefix. Skipping.",
                     GetFullMethodName());
 
@@ -211,14 +211,14 @@ namespace ConnectorRequestRunner.Workers
             if (string.IsNullOrWhiteSpace(paramToProcess))
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.WARNING,
+                    Enums.LogLevel.Warning,
                     $"Extracted attribute name is empty. Skipping.",
                     GetFullMethodName());
                 return;
             }
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                Enums.LogLevel.DEBUG,
+                Enums.LogLevel.Debug,
                 $"Processing Login module attribute '{paramToProcess}' (requested as '{parameter}')",
                 GetFullMethodName());
 
@@ -228,7 +228,7 @@ namespace ConnectorRequestRunner.Workers
                 if (attributes == null || attributes.Count == 0)
                 {
                     _logManager?.LogDataOrNonDebugBroadcast(
-                            Enums.LogLevel.DEBUG,
+                            Enums.LogLevel.Debug,
                             $"'attributes' array not found or is empty in JSON. Skipping.",
                             GetFullMethodName());
                     return;
@@ -245,14 +245,14 @@ namespace ConnectorRequestRunner.Workers
                             attribute[paramToProcess] = encryptedAttributeValue;
 
                             _logManager?.LogDataOrNonDebugBroadcast(
-                                Enums.LogLevel.DEBUG,
+                                Enums.LogLevel.Debug,
                                 $"Successfully secured Login module attribute '{paramToProcess}'",
                                 GetFullMethodName());
                         }
                         else
                         {
                             _logManager?.LogDataOrNonDebugBroadcast(
-                                Enums.LogLevel.WARNING,
+                                Enums.LogLevel.Warning,
                                 $"Login module attribute '{paramToProcess}' found but was of type {attributeToken.Type}, " +
                                 $"no sense to convert it to a SecureString",
                                 GetFullMethodName());
@@ -264,7 +264,7 @@ namespace ConnectorRequestRunner.Workers
             catch (Exception ex)
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.ERROR,
+                    Enums.LogLevel.Error,
                     $"Error processing Login module attribute '{paramToProcess}': {ex.Message}",
                     GetFullMethodName());
             }
@@ -277,7 +277,7 @@ namespace ConnectorRequestRunner.Workers
             if (jsonObject == null)
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.ERROR,
+                    Enums.LogLevel.Error,
                     $"jsonObject is null. Skipping.",
                     GetFullMethodName());
 
@@ -287,7 +287,7 @@ namespace ConnectorRequestRunner.Workers
             if (string.IsNullOrWhiteSpace(parameter))
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.WARNING,
+                    Enums.LogLevel.Warning,
                     $"parameter is null or empty. Skipping.",
                     GetFullMethodName());
 
@@ -297,7 +297,7 @@ namespace ConnectorRequestRunner.Workers
             if (!parameter.StartsWith(TestConnectionParameterPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.WARNING,
+                    Enums.LogLevel.Warning,
                     $"Invalid parameter format: '{parameter}'. Expected to start with '{TestConnectionParameterPrefix}'. Skipping.",
                     GetFullMethodName());
                 return;
@@ -307,7 +307,7 @@ namespace ConnectorRequestRunner.Workers
             if (parameter.Length <= TestConnectionParameterPrefix.Length)
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.ERROR,
+                    Enums.LogLevel.Error,
                     $"Parameter '{parameter}' has no attribute name after prefix. Skipping.",
                     GetFullMethodName());
 
@@ -319,14 +319,14 @@ namespace ConnectorRequestRunner.Workers
             if (string.IsNullOrWhiteSpace(paramToProcess))
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.WARNING,
+                    Enums.LogLevel.Warning,
                     $"Extracted attribute name is empty. Skipping.",
                     GetFullMethodName());
                 return;
             }
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                Enums.LogLevel.DEBUG,
+                Enums.LogLevel.Debug,
                 $"Processing TestConnection attribute '{paramToProcess}' (requested as '{parameter}')",
                 GetFullMethodName());
 
@@ -337,7 +337,7 @@ namespace ConnectorRequestRunner.Workers
                 if (testConnectionNode == null || testConnectionNode.Type == JTokenType.Null)
                 {
                     _logManager?.LogDataOrNonDebugBroadcast(
-                            Enums.LogLevel.DEBUG,
+                            Enums.LogLevel.Debug,
                             $"'object' node not found or is null in JSON. Skipping.",
                             GetFullMethodName());
 
@@ -358,14 +358,14 @@ namespace ConnectorRequestRunner.Workers
                         testConnectionNode[paramToProcess] = encryptedAttributeValue;
 
                         _logManager?.LogDataOrNonDebugBroadcast(
-                            Enums.LogLevel.DEBUG,
+                            Enums.LogLevel.Debug,
                             $"Successfully secured TestConnection attribute '{paramToProcess}'",
                             GetFullMethodName());
                     }
                     else
                     {
                         _logManager?.LogDataOrNonDebugBroadcast(
-                            Enums.LogLevel.WARNING,
+                            Enums.LogLevel.Warning,
                             $"TestConnection attribute '{paramToProcess}' not found but was of type {targetAttribute.Type}" +
                             $", no sense to convert it to a SecureString",
                             GetFullMethodName());
@@ -374,7 +374,7 @@ namespace ConnectorRequestRunner.Workers
                 else
                 {
                     _logManager?.LogDataOrNonDebugBroadcast(
-                            Enums.LogLevel.DEBUG,
+                            Enums.LogLevel.Debug,
                             $"TestConnection attribute '{paramToProcess}' not found for converting to SecureString. Skipping.",
                             GetFullMethodName());
                 }
@@ -382,7 +382,7 @@ namespace ConnectorRequestRunner.Workers
             catch (Exception ex)
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.ERROR,
+                    Enums.LogLevel.Error,
                     $"Error processing TestConnection attribute '{paramToProcess}': {ex.Message}",
                     GetFullMethodName());
             }
@@ -399,7 +399,7 @@ namespace ConnectorRequestRunner.Workers
                 return plainText;
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                Enums.LogLevel.DEBUG,
+                Enums.LogLevel.Debug,
                 $"Entered 'ConvertToSecureString'",
                 GetFullMethodName());
 
@@ -413,7 +413,7 @@ namespace ConnectorRequestRunner.Workers
                 {
                     // Try machine persistence first
                     _logManager?.LogDataOrNonDebugBroadcast(
-                        Enums.LogLevel.DEBUG,
+                        Enums.LogLevel.Debug,
                         $"Trying encryption with machine key",
                         GetFullMethodName());
 
@@ -423,14 +423,14 @@ namespace ConnectorRequestRunner.Workers
                         DataProtectionScope.LocalMachine);
 
                     _logManager?.LogDataOrNonDebugBroadcast(
-                        Enums.LogLevel.DEBUG,
+                        Enums.LogLevel.Debug,
                         $"Machine encryption was successful",
                         GetFullMethodName());
                 }
                 catch
                 {
                     _logManager?.LogDataOrNonDebugBroadcast(
-                        Enums.LogLevel.DEBUG,
+                        Enums.LogLevel.Debug,
                         $"Fallback to current user key. This is normal situation when running with limited permissions.",
                         GetFullMethodName());
 
@@ -441,7 +441,7 @@ namespace ConnectorRequestRunner.Workers
                         DataProtectionScope.CurrentUser);
 
                     _logManager?.LogDataOrNonDebugBroadcast(
-                        Enums.LogLevel.DEBUG,
+                        Enums.LogLevel.Debug,
                         $"User key encryption was successful",
                         GetFullMethodName());
                 }
@@ -457,7 +457,7 @@ namespace ConnectorRequestRunner.Workers
             catch (Exception ex)
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.ERROR,
+                    Enums.LogLevel.Error,
                     $"Could not convert a string to SecureString " +
                     $"due to '{ex}'. Will return unchanged string",
                     GetFullMethodName());
@@ -471,7 +471,7 @@ namespace ConnectorRequestRunner.Workers
                 string attributeName)
         {
             _logManager?.LogDataOrNonDebugBroadcast(
-                Enums.LogLevel.DEBUG,
+                Enums.LogLevel.Debug,
                 $"Processing with securing a regular policy map attribute '{attributeName}'",
                 GetFullMethodName());
 
@@ -479,7 +479,7 @@ namespace ConnectorRequestRunner.Workers
             if (jsonObject.SelectToken("attributes") is not JArray attributes)
             {
                 _logManager?.LogDataOrNonDebugBroadcast(
-                    Enums.LogLevel.DEBUG,
+                    Enums.LogLevel.Debug,
                     "Attribute contains empty values. Skiping.",
                     GetFullMethodName());
 
@@ -492,7 +492,7 @@ namespace ConnectorRequestRunner.Workers
                 if (attributesArray["attributes"] is not JArray nestedAttributesArray)
                 {
                     _logManager?.LogDataOrNonDebugBroadcast(
-                        Enums.LogLevel.DEBUG,
+                        Enums.LogLevel.Debug,
                         $"'{attributeName}' attribute content does not exist. Skiping.",
                         GetFullMethodName());
                 }
@@ -523,7 +523,7 @@ namespace ConnectorRequestRunner.Workers
             string paramToProcess = parameter.Substring(ManSysParameterPrefix.Length);
 
             _logManager?.LogDataOrNonDebugBroadcast(
-                Enums.LogLevel.DEBUG,
+                Enums.LogLevel.Debug,
                 $"Processing metadata attribute '{paramToProcess}' (reqested as '{parameter}')",
                 GetFullMethodName());
 
@@ -558,7 +558,7 @@ namespace ConnectorRequestRunner.Workers
             // Parameter search is case insensetive.
             string paramToProcess = parameter.Substring(ManSysAttributePrefix.Length);
             _logManager?.LogDataOrNonDebugBroadcast(
-                Enums.LogLevel.DEBUG,
+                Enums.LogLevel.Debug,
                 $"Processing metadata attribute '{paramToProcess}' (reqested as '{parameter}')",
                 GetFullMethodName());
 

@@ -34,8 +34,5 @@ namespace SharedModels.Enums
 		/// Above every level: nothing is logged.
 		/// </summary>
 		Off = 5,
-
-		// Other names of the same levels.
-		Trace = Debug, DEBUG = Debug, Information = Info, Warn = Warning, WARNING = Warning, ERROR = Error,
 	}
 }
