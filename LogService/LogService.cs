@@ -13,6 +13,7 @@ using System;
 using System.ServiceProcess;
 using ConfigManager;
 using SharedModels.Providers;
+using SharedModels.Enums;
 
 namespace LogService
 {
@@ -22,7 +23,7 @@ namespace LogService
         /// Level value passed to the system log provider for error reports; the storage providers
         /// use the same number for errors.
         /// </summary>
-        private const int ErrorLogLevel = 3;
+        private const int ErrorLogLevel = (int)LogLevel.Error;
 
         private Autofac.IContainer _container;
 

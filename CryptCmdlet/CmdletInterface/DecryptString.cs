@@ -1,4 +1,5 @@
 using CryptCmdlet.API;
+using CryptCmdlet.Common;
 using System;
 using System.Management.Automation;
 using CryptCmdlet.Workers;
@@ -31,12 +32,12 @@ namespace CryptCmdlet.CmdletInterface
                 return stringToDecrypt;
             }
 
-            if(!stringToDecrypt.TrimStart().StartsWith("enc:"))
+            if(!stringToDecrypt.TrimStart().StartsWith(CommonStrings.EncryptedPrefix))
             {
                 return stringToDecrypt;
             }
 
-            var stringToDecryptCleared = stringToDecrypt.TrimStart().Substring("enc:".Length);
+            var stringToDecryptCleared = stringToDecrypt.TrimStart().Substring(CommonStrings.EncryptedPrefix.Length);
 
             var crypt = new SymmetricCrypt(new DPAPIWorker());
 

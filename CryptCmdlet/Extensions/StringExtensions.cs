@@ -1,4 +1,5 @@
 using CryptCmdlet.API;
+using CryptCmdlet.Common;
 using CryptCmdlet.Workers;
 using System;
 
@@ -8,7 +9,7 @@ namespace CryptCmdlet.Extensions
     {
         static readonly SymmetricCrypt _symmetricCrypt = new SymmetricCrypt(new DPAPIWorker());
 
-        public static bool IsEncryptedString(this string text) => text?.StartsWith("enc:", StringComparison.OrdinalIgnoreCase) ?? false;
+        public static bool IsEncryptedString(this string text) => text?.StartsWith(CommonStrings.EncryptedPrefix, StringComparison.OrdinalIgnoreCase) ?? false;
 
         public static bool TryToDecrypt(this string input, out string decrypted, string salt = null)
         {
@@ -28,7 +29,7 @@ namespace CryptCmdlet.Extensions
 
             try
             {
-                decrypted = _symmetricCrypt.DecryptFromString(input.Substring("enc:".Length), null, salt);
+                decrypted = _symmetricCrypt.DecryptFromString(input.Substring(CommonStrings.EncryptedPrefix.Length), null, salt);
                 return true;
             }
             catch (Exception)
@@ -46,7 +47,7 @@ namespace CryptCmdlet.Extensions
             if (!input.IsEncryptedString())
             {
                 var encryptedString = _symmetricCrypt.EncryptToString(input, null, salt);
-                return $"enc:{encryptedString}";
+                return CommonStrings.EncryptedPrefix + encryptedString;
             }
 
             return input;

@@ -1,6 +1,7 @@
 using LogCmdlet.API.Interfaces;
 using LogCmdlet.Helpers;
 using System;
+using SharedModels.Enums;
 
 namespace LogCmdlet.API
 {
@@ -39,12 +40,12 @@ namespace LogCmdlet.API
 
         private void _dbProvider_OnDebugMessage(object sender, string e)
         {
-            WriteSystemEventLog(1, e);
+            WriteSystemEventLog((int)LogLevel.Info, e);
         }
 
         private void _dbProvider_OnError(object sender, Exception e)
         {
-            WriteSystemEventLog(3, e.ToString());
+            WriteSystemEventLog((int)LogLevel.Error, e.ToString());
         }
 
         public void WriteDBLog(int logLevel, string message, string eventSource = null, string requestID = null, string identityValue = null)
@@ -63,7 +64,7 @@ namespace LogCmdlet.API
             }
             catch (Exception ex)
             {
-                WriteSystemEventLog(3, "Could not write message" + ex.ToString());
+                WriteSystemEventLog((int)LogLevel.Error, "Could not write message" + ex.ToString());
             }
         }
 

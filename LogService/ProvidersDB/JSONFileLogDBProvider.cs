@@ -9,12 +9,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using SharedModels.Enums;
 
 namespace LogService.ProvidersDB
 {
     internal class JSONFileLogDBProvider : ILogDBProvider
     {
-        private const int ErrorLogLevel = 3;
+        private const int ErrorLogLevel = (int)LogLevel.Error;
 
         private string _connectionString;
         private int _logSize;

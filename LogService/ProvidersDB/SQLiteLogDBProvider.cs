@@ -12,13 +12,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using SharedModels.Enums;
 
 namespace LogService.ProvidersDB
 {
     internal class SQLiteLogDBProvider : ILogDBProvider
     {
-        private const int WarningLogLevel = 2;
-        private const int ErrorLogLevel = 3;
+        private const int WarningLogLevel = (int)LogLevel.Warning;
+        private const int ErrorLogLevel = (int)LogLevel.Error;
 
         private string _connectionString;
         private IEventLogProvider _eventLogProvider;

@@ -1,5 +1,6 @@
 using LogCmdlet.API.Interfaces;
 using RabbitMQOperator.Entities;
+using static RabbitMQOperator.Helper.Constants;
 using RabbitMQOperator.Interfaces;
 using RabbitMQ.Client;
 using System;
@@ -12,9 +13,9 @@ namespace RabbitMQOperator.Communication
     {
         public RabbitMQBroadcastSender(RabbitMQConnectionParams connectionParams, ILogManager logManager) : base(connectionParams, logManager)
         {
-            _headers.Add("API_NAME", "TestConnection");
+            _headers.Add(HeaderConstants.APIName, "TestConnection");
 
-            _headers.Add("__TypeId__", "org.lornetix.idm.srvc.mngsys.dto.ConnectorReplyDto");
+            _headers.Add(HeaderConstants.ResponseType, "org.lornetix.idm.srvc.mngsys.dto.ConnectorReplyDto");
 
             _connectionParams.ExchangeName = "CONNECTOR_EXCHANGE";
             _connectionParams.RoutingKey = "TestConnectorReplyQueue";

@@ -1,5 +1,6 @@
 using LogCmdlet.API.Interfaces;
 using RabbitMQOperator.Entities;
+using static RabbitMQOperator.Helper.Constants;
 using RabbitMQOperator.Interfaces;
 using RabbitMQ.Client;
 using System;
@@ -64,9 +65,9 @@ namespace RabbitMQOperator.Communication
             {
                 responseType = GetResponseType(typeId, requestId);
 
-                SetHeaderValue("API_NAME", operation);
+                SetHeaderValue(HeaderConstants.APIName, operation);
 
-                SetHeaderValue("__TypeId__", responseType);
+                SetHeaderValue(HeaderConstants.ResponseType, responseType);
             }
 
             // Could use a ternary operator here, but

@@ -3,6 +3,7 @@ using ConfigManager.ConfigEntities;
 using LogCmdlet.API.Interfaces;
 using RabbitMQOperator.Communication.Enums;
 using RabbitMQOperator.Entities;
+using static RabbitMQOperator.Helper.Constants;
 using RabbitMQOperator.Interfaces;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
@@ -276,14 +277,14 @@ namespace RabbitMQOperator.Communication
 
                 // This is the API Message property that MUST
                 // exist according to the Middleware documentation
-                string operation = eventArgs.BasicProperties.Headers?.ContainsKey("API_NAME") == true ? Encoding.UTF8.GetString(eventArgs.BasicProperties.Headers["API_NAME"] as byte[]) : string.Empty;
+                string operation = eventArgs.BasicProperties.Headers?.ContainsKey(HeaderConstants.APIName) == true ? Encoding.UTF8.GetString(eventArgs.BasicProperties.Headers[HeaderConstants.APIName] as byte[]) : string.Empty;
 
                 // This should hold the name of the queue
                 string reply_to = !string.IsNullOrEmpty(eventArgs.BasicProperties.ReplyTo) ? eventArgs.BasicProperties.ReplyTo : string.Empty;
 
-                if (eventArgs.BasicProperties.Headers?.ContainsKey("__TypeId__") == true)
+                if (eventArgs.BasicProperties.Headers?.ContainsKey(HeaderConstants.ResponseType) == true)
                 {
-                    typeId = Encoding.UTF8.GetString(eventArgs.BasicProperties.Headers["__TypeId__"] as byte[]);
+                    typeId = Encoding.UTF8.GetString(eventArgs.BasicProperties.Headers[HeaderConstants.ResponseType] as byte[]);
                 }
 
                 var receivedArgs = !string.IsNullOrEmpty(reply_to) ? new ReceiveMessageArgs(message, operation, reply_to, this, eventArgs.DeliveryTag) : new ReceiveMessageArgs(message, operation, this, eventArgs.DeliveryTag);

@@ -1,6 +1,7 @@
 using LogCmdlet.API;
 using System;
 using System.Management.Automation;
+using SharedModels.Enums;
 
 namespace LogCmdlet.API.Cmdlets
 {
@@ -38,7 +39,7 @@ namespace LogCmdlet.API.Cmdlets
             using (var sysLogProvider = new SharedModels.Providers.SystemLogProvider(EventSource))
             using (var logManager = new LogManager(sysLogProvider, logProvider))
             {
-                logManager.WriteDBLog(2, e);
+                logManager.WriteDBLog((int)LogLevel.Warning, e);
                 logProvider.ManualDispose();
             }
         }

@@ -3,6 +3,7 @@ using LogCmdlet.API.Enums;
 using System;
 using System.Management.Automation;
 using System.Text;
+using SharedModels.Enums;
 
 namespace LogCmdlet.API.Cmdlets
 {
@@ -113,7 +114,7 @@ namespace LogCmdlet.API.Cmdlets
             using (var sysLogProvider = new SharedModels.Providers.SystemLogProvider(ConnectorName))
             using (var logManager = new LogManager(sysLogProvider, logProvider))
             {
-                logManager.WriteDBLog(2, e);
+                logManager.WriteDBLog((int)LogLevel.Warning, e);
                 logProvider.ManualDispose();
             }
         }
@@ -132,7 +133,7 @@ namespace LogCmdlet.API.Cmdlets
             using (var sysLogProvider = new SharedModels.Providers.SystemLogProvider(ConnectorName))
             using (var logManager = new LogManager(sysLogProvider, logProvider))
             {
-                logManager.WriteDBLog(1, e);
+                logManager.WriteDBLog((int)LogLevel.Info, e);
                 logProvider.ManualDispose();
             }
         }
