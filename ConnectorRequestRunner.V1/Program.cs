@@ -174,8 +174,7 @@ namespace ConnectorRequestRunner
                 return null;
             }
 
-            string resultStr = JsonConvert.SerializeObject(result, Formatting.None);
-            return resultStr;
+            return JsonConvert.SerializeObject(result, Formatting.None);
         }
     }
 }

@@ -152,7 +152,7 @@ namespace ConnectorRequestRunner
             if (ipServer != null)
             {
                 // listen to request
-                await ipServer?.StartSingleListener(systemName, RequestHandler);
+                await ipServer.StartSingleListener(systemName, RequestHandler);
             }
 
             ShutdownApp(0);

@@ -44,7 +44,7 @@ namespace IPCommunicator
                         return null;
                     }
 
-                    if (pipeClient.IsConnected == true)
+                    if (pipeClient.IsConnected)
                     {
                         pipeClient.ReadMode = PipeTransmissionMode.Byte;
 

@@ -36,7 +36,7 @@ namespace LogCmdlet
                 new NetNamedPipeBinding()
                 {
                     MaxBufferSize = int.MaxValue,
-                    MaxReceivedMessageSize = 2147483647,
+                    MaxReceivedMessageSize = int.MaxValue,
                     ReceiveTimeout = TimeSpan.FromMinutes(1),
                     SendTimeout = TimeSpan.FromMinutes(1)
                 },

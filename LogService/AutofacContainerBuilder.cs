@@ -58,8 +58,7 @@ namespace LogService
             })
             .As<IProviderDBFactory>().SingleInstance();
 
-            IContainer container = builder.Build();
-            return container;
+            return builder.Build();
         }
     }
 }

@@ -63,7 +63,7 @@ namespace ConnectorRequestRunner.Builders
 
         public void Dispose()
         {
-            if(IsDisposed == true) { return; }
+            if(IsDisposed) { return; }
 
             _pathResolver = null;
             _eventLogBuilder = null;

@@ -41,8 +41,7 @@ namespace CryptCmdlet.CmdletInterface
 
             var crypt = new SymmetricCrypt(new DPAPIWorker());
 
-            var decrypted = crypt.DecryptFromString(stringToDecryptCleared, null, salt);
-            return decrypted;
+            return crypt.DecryptFromString(stringToDecryptCleared, null, salt);
         }
     }
 }

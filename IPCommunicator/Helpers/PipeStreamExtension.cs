@@ -21,8 +21,7 @@ namespace IPCommunicator.Helpers
                 // a message ends with a newline, which a serialized message never holds
                 while (count > 0 && buffer[count - 1] != (byte)'\n');
 
-                var json = Encoding.UTF8.GetString(memoryStream.ToArray());
-                return json;
+                return Encoding.UTF8.GetString(memoryStream.ToArray());
             }
         }
     }

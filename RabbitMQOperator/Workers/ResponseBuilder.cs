@@ -85,27 +85,26 @@ namespace RabbitMQOperator.Workers
 			public IEnumerable<PowershellDataResponse> Split()
 			{
 				List<PowershellDataResponse> dataResponses = new List<PowershellDataResponse>();
-				Newtonsoft.Json.Linq.JToken[] partialUsersResponse = null;
-				int batchSize = _batchSize;
-				Newtonsoft.Json.Linq.JArray usersResponse = GetArray() ?? new Newtonsoft.Json.Linq.JArray();
+				Newtonsoft.Json.Linq.JToken[] partialResponse = null;
+				Newtonsoft.Json.Linq.JArray response = GetArray() ?? new Newtonsoft.Json.Linq.JArray();
 
-				for (int i = 0; i < usersResponse.Count; i += batchSize)
+				for (int i = 0; i < response.Count; i += _batchSize)
 				{
-					if (usersResponse.Count - i >= batchSize)
+					if (response.Count - i >= _batchSize)
 					{
-						partialUsersResponse = new Newtonsoft.Json.Linq.JToken[batchSize];
+						partialResponse = new Newtonsoft.Json.Linq.JToken[_batchSize];
 					}
 					else
 					{
-						partialUsersResponse = new Newtonsoft.Json.Linq.JToken[usersResponse.Count - i];
+						partialResponse = new Newtonsoft.Json.Linq.JToken[response.Count - i];
 					}
 
-					for (int j = 0; j < partialUsersResponse.Length; j++)
+					for (int j = 0; j < partialResponse.Length; j++)
 					{
-						partialUsersResponse[j] = usersResponse[i + j];
+						partialResponse[j] = response[i + j];
 					}
 
-					Newtonsoft.Json.Linq.JArray jArray = new Newtonsoft.Json.Linq.JArray(partialUsersResponse);
+					Newtonsoft.Json.Linq.JArray jArray = new Newtonsoft.Json.Linq.JArray(partialResponse);
 					PowerShellExecutionResult executionResult = GetExecutionResult(jArray);
 
 					ResponseDirector responseDirector = new ResponseDirector(executionResult, _requestParams);
