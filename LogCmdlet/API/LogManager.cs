@@ -1,7 +1,7 @@
 using LogCmdlet.API.Interfaces;
 using LogCmdlet.Helpers;
-using System;
 using SharedModels.Enums;
+using System;
 
 namespace LogCmdlet.API
 {

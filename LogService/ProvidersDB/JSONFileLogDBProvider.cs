@@ -4,12 +4,12 @@
  * so the batch starts a new file.
  */
 using LogService.Interfaces;
+using SharedModels.Enums;
 using SharedModels.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using SharedModels.Enums;
 
 namespace LogService.ProvidersDB
 {

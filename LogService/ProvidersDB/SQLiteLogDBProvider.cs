@@ -7,12 +7,12 @@
  */
 using LogService.Interfaces;
 using Microsoft.Data.Sqlite;
+using SharedModels.Enums;
 using SharedModels.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using SharedModels.Enums;
 
 namespace LogService.ProvidersDB
 {

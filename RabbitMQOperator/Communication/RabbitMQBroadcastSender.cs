@@ -1,11 +1,11 @@
 using LogCmdlet.API.Interfaces;
 using RabbitMQOperator.Entities;
-using static RabbitMQOperator.Helper.Constants;
 using RabbitMQOperator.Interfaces;
 using RabbitMQ.Client;
 using System;
 using System.Text;
 using System.Threading.Tasks;
+using static RabbitMQOperator.Helper.Constants;
 
 namespace RabbitMQOperator.Communication
 {

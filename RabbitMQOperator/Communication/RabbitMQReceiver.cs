@@ -3,7 +3,6 @@ using ConfigManager.ConfigEntities;
 using LogCmdlet.API.Interfaces;
 using RabbitMQOperator.Communication.Enums;
 using RabbitMQOperator.Entities;
-using static RabbitMQOperator.Helper.Constants;
 using RabbitMQOperator.Interfaces;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
@@ -12,6 +11,7 @@ using System.Collections.Generic;
 using System.Security.Authentication;
 using System.Text;
 using System.Threading.Tasks;
+using static RabbitMQOperator.Helper.Constants;
 
 namespace RabbitMQOperator.Communication
 {

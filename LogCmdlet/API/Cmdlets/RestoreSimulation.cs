@@ -1,7 +1,7 @@
 using LogCmdlet.API;
+using SharedModels.Enums;
 using System;
 using System.Management.Automation;
-using SharedModels.Enums;
 
 namespace LogCmdlet.API.Cmdlets
 {

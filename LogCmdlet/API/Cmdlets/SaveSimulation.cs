@@ -1,9 +1,9 @@
 using LogCmdlet.API;
 using LogCmdlet.API.Enums;
+using SharedModels.Enums;
 using System;
 using System.Management.Automation;
 using System.Text;
-using SharedModels.Enums;
 
 namespace LogCmdlet.API.Cmdlets
 {
